@@ -1,0 +1,17 @@
+using portBE.Data;
+using portBE.Models;
+using Microsoft.AspNetCore.Authorization;
+using portBE.Constants;
+using Microsoft.Extensions.Logging;
+
+namespace portBE.Controllers
+{
+    public class RebalModelController : BaseController<RebalModel>
+    {
+
+        public RebalModelController(ApplicationDbContext context, ILogger<RebalModelController> logger)
+            : base(context, logger)
+        {
+        }
+    }
+}

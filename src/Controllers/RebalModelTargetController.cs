@@ -1,0 +1,16 @@
+using portBE.Data;
+using portBE.Models;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Logging;
+using portBE.Constants;
+
+namespace portBE.Controllers
+{
+    public class RebalModelTargetController : BaseController<RebalModelTarget>
+    {
+        public RebalModelTargetController(ApplicationDbContext context, ILogger<RebalModelTargetController> logger)
+            : base(context, logger)
+        {
+        }
+    }
+}

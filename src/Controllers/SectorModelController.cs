@@ -1,0 +1,16 @@
+using portBE.Data;
+using portBE.Models;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Logging;
+using portBE.Constants;
+
+namespace portBE.Controllers
+{
+    public class SectorModelController : BaseController<SectorModel>
+    {
+        public SectorModelController(ApplicationDbContext context, ILogger<SectorModelController> logger)
+            : base(context, logger)
+        {
+        }
+    }
+}

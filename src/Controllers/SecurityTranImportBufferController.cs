@@ -1,0 +1,16 @@
+using portBE.Data;
+using portBE.Models;
+using Microsoft.Extensions.Logging;
+using Microsoft.AspNetCore.Authorization;
+using portBE.Constants;
+
+namespace portBE.Controllers
+{
+    public class SecurityTranImportBufferController : BaseController<SecurityTranImportBuffer>
+    {
+        public SecurityTranImportBufferController(ApplicationDbContext context, ILogger<SecurityTranImportBufferController> logger)
+            : base(context, logger)
+        {
+        }
+    }
+}
