@@ -7,7 +7,6 @@ using portBE.Services;
 using System.Text.Json;
 
 using Microsoft.AspNetCore.Authorization;
-using portBE.Constants;
 
 namespace portBE.Controllers
 {

@@ -1,7 +1,6 @@
 using portBE.Data;
 using portBE.Models;
 using Microsoft.AspNetCore.Authorization;
-using portBE.Constants;
 using Microsoft.Extensions.Logging;
 
 namespace portBE.Controllers

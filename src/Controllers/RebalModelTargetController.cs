@@ -2,7 +2,6 @@ using portBE.Data;
 using portBE.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
-using portBE.Constants;
 
 namespace portBE.Controllers
 {

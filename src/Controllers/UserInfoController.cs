@@ -2,7 +2,6 @@ using portBE.Data;
 using portBE.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Authorization;
-using portBE.Constants;
 
 
 namespace portBE.Controllers

@@ -134,6 +134,9 @@ internal class Program
         });
 
         builder.Services.AddHttpClient();
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddSignalR();
+        builder.Services.AddSingleton<TwelveDataService>();
         builder.Services.AddScoped<DatabaseInitializationService>();
         builder.Services.AddScoped<SettingsService>();
         builder.Services.AddScoped<SimplefinService>();
@@ -209,6 +212,7 @@ internal class Program
         app.UseAuthorization();
 
         app.MapControllers();
+        app.MapHub<portBE.Controllers.SecurityHub>("/securityHub");
 
         app.Run();
     }

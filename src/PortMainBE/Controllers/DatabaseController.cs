@@ -70,6 +70,7 @@ namespace portBE.Controllers
                 try
                 {
                     var canConnect = await _context.Database.CanConnectAsync();
+                    await _context.Database.OpenConnectionAsync();
                     var procCount = await _dbInitService.GetStoredProcedureCountAsync();
                     
                     status = status with 
@@ -120,7 +121,7 @@ namespace portBE.Controllers
             {
                 _logger.LogInformation("Manual database reinitialization requested");
                 
-                var success = await _dbInitService.InitializeDatabaseAsync(forceReload: true);
+                var success = await _dbInitService.InitializeDatabaseAsync(forceReinitialize: true);
                 
                 if (success)
                 {

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
-using portBE.Hubs;
 using portBE.Models;
 using System;
 using YahooFinanceApi;

@@ -1,6 +1,8 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 
-namespace YourNamespace
+namespace portBE.Models
 {
     public class YourDbContext : DbContext
     {
@@ -15,6 +17,7 @@ namespace YourNamespace
         }
     }
 
+    [Table("IndexComponent")]
     public class IndexComponent
     {
         public string IndexTicker { get; set; } = null!;
@@ -24,10 +27,28 @@ namespace YourNamespace
         public Security Security { get; set; } = null!;
     }
 
+    [Table("Security")]
     public class Security
     {
         public int Id { get; set; }
+        [StringLength(30)]
         public string Symbol { get; set; } = null!;
+        [StringLength(100)]
         public string Description { get; set; } = null!;
+        public int? AssetTypeId { get; set; }
+        [Column(TypeName = "decimal(18, 5)")]
+        public decimal? Price { get; set; }
+        [Column(TypeName = "decimal(18, 5)")]
+        public decimal? SpecialPrice { get; set; }
+        public int? AssetSubTypeId1 { get; set; }
+        public int? AssetSubTypeId2 { get; set; }
+        public int? AssetSubTypeId3 { get; set; }
+        [Column(TypeName = "decimal(9, 4)")]
+        public decimal? AssetSubType1Percent { get; set; }
+        [Column(TypeName = "decimal(9, 4)")]
+        public decimal? AssetSubType2Percent { get; set; }
+        [Column(TypeName = "decimal(9, 4)")]
+        public decimal? AssetSubType3Percent { get; set; }
+        public bool IsCashEquivalent { get; set; }
     }
 }

@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace portBE.Models;
+
+    [Table("Settings")]
+    public class Settings
+    {
+        [Key]
+        public int Id { get; set; }
+    }

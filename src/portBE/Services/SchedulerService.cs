@@ -1,0 +1,6 @@
+namespace portBE.Services
+{
+    public class SchedulerService
+    {
+    }
+}
