@@ -22,8 +22,17 @@ internal class PortBEFactory : WebApplicationFactory<Program>
 // The program with ApplicationDbContext and AuthDbContext on SQLite in-memory, tables from the EF model
 internal class SqliteFactory : PortBEFactory
 {
-    private readonly SqliteConnection _appConnection = new("DataSource=:memory:");
-    private readonly SqliteConnection _authConnection = new("DataSource=:memory:");
+    // Named in-memory databases, kept alive by an open connection each
+    private readonly string _appDatabase = $"Data Source=app{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
+    private readonly string _authDatabase = $"Data Source=auth{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
+    private readonly SqliteConnection _appConnection;
+    private readonly SqliteConnection _authConnection;
+
+    public SqliteFactory()
+    {
+        _appConnection = new SqliteConnection(_appDatabase);
+        _authConnection = new SqliteConnection(_authDatabase);
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -36,16 +45,16 @@ internal class SqliteFactory : PortBEFactory
             services.RemoveAll<IDbContextOptionsConfiguration<ApplicationDbContext>>();
             services.RemoveAll<DbContextOptions<AuthDbContext>>();
             services.RemoveAll<IDbContextOptionsConfiguration<AuthDbContext>>();
-            services.AddDbContext<ApplicationDbContext>(o => o.UseSqlite(_appConnection));
-            services.AddDbContext<AuthDbContext>(o => o.UseSqlite(_authConnection));
+            services.AddDbContext<ApplicationDbContext>(o => o.UseSqlite(_appDatabase));
+            services.AddDbContext<AuthDbContext>(o => o.UseSqlite(_authDatabase));
         });
     }
 
-    // Runs work against the program's own ApplicationDbContext, tables created first
-    public async Task WithContext(Func<ApplicationDbContext, Task> work)
+    // Runs work against one of the program's own contexts, tables created first
+    public async Task WithContext<TContext>(Func<TContext, Task> work) where TContext : DbContext
     {
         using var scope = Services.CreateScope();
-        var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var context = scope.ServiceProvider.GetRequiredService<TContext>();
         await context.Database.EnsureCreatedAsync();
         await work(context);
     }

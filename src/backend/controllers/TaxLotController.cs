@@ -90,10 +90,10 @@ namespace portBE.Controllers
                 var spName = "usp_SelectTaxLot";
                 var sqlQuery = $"EXEC {spName} @Id=@Id";
                 
-                var result = await _context.Set<TaxLot>()
+                var result = (await _context.Set<TaxLot>()
                     .FromSqlRaw(sqlQuery, new SqlParameter("@Id", id))
                     .AsNoTracking()
-                    .FirstOrDefaultAsync();
+                    .ToListAsync()).FirstOrDefault();
                 
                 if (result == null)
                 {
@@ -219,10 +219,10 @@ namespace portBE.Controllers
                 // First check if the record exists
                 var checkSpName = "usp_CheckTaxLotExists";
                 var checkSqlQuery = "EXEC " + checkSpName + " @Id";
-                var exists = await _context.Database.SqlQueryRaw<int>(
+                var exists = (await _context.Database.SqlQueryRaw<int>(
                     checkSqlQuery, 
                     new SqlParameter("@Id", id)
-                ).FirstOrDefaultAsync() > 0;
+                ).ToListAsync()).FirstOrDefault() > 0;
                 
                 if (!exists)
                 {
@@ -279,10 +279,10 @@ namespace portBE.Controllers
                 // First check if the record exists
                 var checkSpName = "usp_CheckTaxLotExists";
                 var checkSqlQuery = "EXEC " + checkSpName + " @Id";
-                var exists = await _context.Database.SqlQueryRaw<int>(
+                var exists = (await _context.Database.SqlQueryRaw<int>(
                     checkSqlQuery, 
                     new SqlParameter("@Id", id)
-                ).FirstOrDefaultAsync() > 0;
+                ).ToListAsync()).FirstOrDefault() > 0;
                 
                 if (!exists)
                 {

@@ -472,10 +472,10 @@ namespace portBE.Controllers
                     -- Sell transaction stats (sells that have dispositions)
                     SELECT 
                         @TotalSellTrans = COUNT(*),
-                        @SellsProcessed = COUNT(DISTINCT tld.SellSecurityTranId)
+                        @SellsProcessed = COUNT(DISTINCT tld.SecurityTranId)
                     FROM SecurityTran st
                     INNER JOIN TranType tt ON st.TranTypeId = tt.Id
-                    LEFT JOIN TaxLotDisposition tld ON tld.SellSecurityTranId = st.Id
+                    LEFT JOIN TaxLotDisposition tld ON tld.SecurityTranId = st.Id
                     WHERE tt.Mnemonic = 'S'
                       AND (@AccountId IS NULL OR st.AccountId = @AccountId)
                       AND (@SecurityId IS NULL OR st.SecurityId = @SecurityId);
@@ -515,9 +515,9 @@ namespace portBE.Controllers
                     new SqlParameter("@SecurityId", securityId ?? (object)DBNull.Value)
                 };
 
-                var result = await _context.Database
+                var result = (await _context.Database
                     .SqlQueryRaw<ProcessingStatisticsDto>(sql, parameters)
-                    .FirstOrDefaultAsync();
+                    .ToListAsync()).FirstOrDefault();
 
                 return Ok(new { Statistics = result, AccountId = accountId, SecurityId = securityId });
             }

@@ -59,10 +59,10 @@ namespace portBE.Controllers
                 _logger.LogInformation($"Attempting to retrieve tax lot disposition with ID: {id}");
                 string spName = "usp_SelectTaxLotDisposition";
                 string sqlQuery = $"EXEC {spName} @Id=@Id";
-                var taxLotDisposition = await _context.Set<TaxLotDisposition>()
+                var taxLotDisposition = (await _context.Set<TaxLotDisposition>()
                     .FromSqlRaw(sqlQuery, new SqlParameter("@Id", id))
                     .AsNoTracking()
-                    .FirstOrDefaultAsync();
+                    .ToListAsync()).FirstOrDefault();
                 if (taxLotDisposition == null)
                 {
                     _logger.LogWarning($"Tax lot disposition with ID: {id} not found.");

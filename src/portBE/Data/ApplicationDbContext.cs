@@ -23,6 +23,11 @@ namespace portBE.Data
             _configuration = configuration;
             _httpContextAccessor = httpContextAccessor;
             _authContext = authContext;
+
+            // A client that setClientUser gave a connection of its own uses it
+            var clientId = httpContextAccessor.HttpContext?.Request.Headers["X-Client-Id"].ToString();
+            if (!string.IsNullOrEmpty(clientId) && _clientConnections.TryGetValue(clientId, out var clientConnection) && clientConnection != "")
+                Database.SetConnectionString(clientConnection);
         }
 
         // Static method to set connection strings per client

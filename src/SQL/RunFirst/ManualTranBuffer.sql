@@ -1,0 +1,38 @@
+-- ManualTranBuffer: history-import rows set aside for manual entry (model src/Models/ManualTranBuffer.cs,
+-- no DbSet, so EnsureCreated does not build it). Column names with spaces match the model's [Column] names.
+-- Read and written by usp_SelectManualTranBufferAll, usp_SelectManualTranBuffer, usp_InsertManualTranBuffer,
+-- usp_UpdateManualTranBuffer, usp_UpdateManualTranBufferEntered, usp_DeleteManualTranBuffer,
+-- usp_CheckManualTranBufferDuplicate and the raw duplicate check in TranImportController.
+IF OBJECT_ID(N'dbo.ManualTranBuffer', N'U') IS NULL
+    CREATE TABLE dbo.ManualTranBuffer (
+        Id                 INT IDENTITY(1,1) NOT NULL CONSTRAINT PK_ManualTranBuffer PRIMARY KEY,
+        [Run Date]         DATETIME       NOT NULL,
+        Account            NVARCHAR(100)  NULL,
+        [Action]           NVARCHAR(500)  NULL,
+        Symbol             NVARCHAR(50)   NULL,
+        [Description]      NVARCHAR(500)  NULL,
+        [Type]             NVARCHAR(50)   NULL,
+        [Exchange Quantity] DECIMAL(18,4) NULL,
+        [Exchange Currency] NVARCHAR(10)  NULL,
+        Quantity           DECIMAL(18,4)  NULL,
+        Currency           NVARCHAR(10)   NULL,
+        Price              DECIMAL(18,4)  NULL,
+        [Exchange Rate]    DECIMAL(18,4)  NULL,
+        Commission         DECIMAL(18,4)  NULL,
+        Fees               DECIMAL(18,4)  NULL,
+        [Accrued Interest] DECIMAL(18,4)  NULL,
+        Amount             DECIMAL(18,4)  NULL,
+        [Settlement Date]  DATETIME       NULL,
+        AccountId          INT            NULL,
+        SecurityId         INT            NULL,
+        TranTypeId         INT            NULL,
+        isOption           BIT            NULL,
+        securityTicker     NVARCHAR(50)   NULL,
+        StrikePrice        DECIMAL(18,4)  NULL,
+        optiontype         NVARCHAR(20)   NULL,
+        ProcessingStatus   NVARCHAR(50)   NULL,
+        ProcessingNote     NVARCHAR(1000) NULL,
+        Entered            BIT            NOT NULL CONSTRAINT DF_ManualTranBuffer_Entered DEFAULT 0,
+        FileHash           NVARCHAR(64)   NULL,
+        ImportDate         DATETIME       NOT NULL CONSTRAINT DF_ManualTranBuffer_ImportDate DEFAULT GETDATE()
+    );

@@ -1,0 +1,3 @@
+-- AuthDbContext's AuthUserInfo maps DBConnection; the main model's UserInfo, from which EnsureCreated builds the table, does not.
+IF COL_LENGTH('dbo.UserInfo', 'DBConnection') IS NULL
+    ALTER TABLE dbo.UserInfo ADD DBConnection NVARCHAR(500) NULL;

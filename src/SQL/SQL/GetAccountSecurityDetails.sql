@@ -1,0 +1,47 @@
+-- GetAccountSecurityDetails: every position held in the accounts of the portfolio, with its price, market value
+-- and share (percent, float) of the portfolio total.
+-- Price = latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+CREATE OR ALTER PROCEDURE dbo.GetAccountSecurityDetails
+    @PortfolioId int
+AS
+BEGIN
+    SET NOCOUNT ON;
+
+    DECLARE @Tomorrow date = DATEADD(DAY, 1, CAST(GETDATE() AS date));
+
+    WITH Holding AS (
+        SELECT COALESCE(a.Description, a.AccountNumber, N'') AS Account,
+               ISNULL(s.Symbol, N'') AS Symbol,
+               ISNULL(s.Description, N'') AS Security,
+               p.Quantity,
+               CAST(COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 5)) AS Price,
+               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+        FROM dbo.Position p
+        JOIN dbo.Account a ON a.Id = p.AccountId
+        JOIN dbo.Security s ON s.Id = p.SecurityId
+        OUTER APPLY (
+            SELECT TOP (1) pr.ClosePrice
+            FROM dbo.Price pr
+            WHERE pr.SecurityId = p.SecurityId
+              AND pr.AsOfDate < @Tomorrow
+            ORDER BY pr.AsOfDate DESC, pr.Id DESC
+        ) lp
+        WHERE a.PortfolioId = @PortfolioId
+          AND p.Quantity <> 0
+    ),
+    Total AS (
+        SELECT SUM(MarketValue) AS TotalValue
+        FROM Holding
+    )
+    SELECT h.Account,
+           h.Symbol AS symbol,
+           h.Security,
+           h.Quantity,
+           h.Price,
+           h.MarketValue,
+           CAST(CASE WHEN t.TotalValue = 0 THEN NULL
+                     ELSE 100 * h.MarketValue / t.TotalValue END AS float) AS HoldingPercentage
+    FROM Holding h
+    CROSS JOIN Total t
+    ORDER BY h.Account, h.Symbol;
+END

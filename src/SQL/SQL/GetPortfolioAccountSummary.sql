@@ -1,0 +1,45 @@
+-- GetPortfolioAccountSummary: current value of every account of the portfolio that holds positions,
+-- with its share of the portfolio total.
+-- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+CREATE OR ALTER PROCEDURE dbo.GetPortfolioAccountSummary
+    @PortfolioId int
+AS
+BEGIN
+    SET NOCOUNT ON;
+
+    DECLARE @Tomorrow date = DATEADD(DAY, 1, CAST(GETDATE() AS date));
+
+    WITH Holding AS (
+        SELECT p.AccountId,
+               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+        FROM dbo.Position p
+        JOIN dbo.Account a ON a.Id = p.AccountId
+        JOIN dbo.Security s ON s.Id = p.SecurityId
+        OUTER APPLY (
+            SELECT TOP (1) pr.ClosePrice
+            FROM dbo.Price pr
+            WHERE pr.SecurityId = p.SecurityId
+              AND pr.AsOfDate < @Tomorrow
+            ORDER BY pr.AsOfDate DESC, pr.Id DESC
+        ) lp
+        WHERE a.PortfolioId = @PortfolioId
+          AND p.Quantity <> 0
+    ),
+    AccountValue AS (
+        SELECT AccountId, SUM(MarketValue) AS CurrentValue
+        FROM Holding
+        GROUP BY AccountId
+    ),
+    Total AS (
+        SELECT SUM(CurrentValue) AS TotalValue
+        FROM AccountValue
+    )
+    SELECT COALESCE(a.Description, a.AccountNumber, N'') AS Account,
+           CAST(av.CurrentValue AS decimal(18, 2)) AS CurrentValue,
+           CAST(CASE WHEN t.TotalValue = 0 THEN 0
+                     ELSE 100 * av.CurrentValue / t.TotalValue END AS decimal(18, 4)) AS CurrentPercent
+    FROM AccountValue av
+    CROSS JOIN Total t
+    JOIN dbo.Account a ON a.Id = av.AccountId
+    ORDER BY Account;
+END

@@ -1,0 +1,67 @@
+-- usp_UpdateManualTranBuffer
+-- Replaces every column of ManualTranBuffer row @Id except ImportDate.
+-- Called with positional EXEC: parameter order is fixed.
+-- NOCOUNT stays OFF: the caller reads the rows affected (0 = not found).
+CREATE OR ALTER PROCEDURE dbo.usp_UpdateManualTranBuffer
+    @Id               INT,
+    @RunDate          DATETIME,
+    @Account          NVARCHAR(100),
+    @Action           NVARCHAR(500),
+    @Symbol           NVARCHAR(50),
+    @Description      NVARCHAR(500),
+    @Type             NVARCHAR(50),
+    @ExchangeQuantity DECIMAL(18,4),
+    @ExchangeCurrency NVARCHAR(10),
+    @Quantity         DECIMAL(18,4),
+    @Currency         NVARCHAR(10),
+    @Price            DECIMAL(18,4),
+    @ExchangeRate     DECIMAL(18,4),
+    @Commission       DECIMAL(18,4),
+    @Fees             DECIMAL(18,4),
+    @AccruedInterest  DECIMAL(18,4),
+    @Amount           DECIMAL(18,4),
+    @SettlementDate   DATETIME,
+    @AccountId        INT,
+    @SecurityId       INT,
+    @TranTypeId       INT,
+    @IsOption         BIT,
+    @SecurityTicker   NVARCHAR(50),
+    @StrikePrice      DECIMAL(18,4),
+    @OptionType       NVARCHAR(20),
+    @ProcessingStatus NVARCHAR(50),
+    @ProcessingNote   NVARCHAR(1000),
+    @Entered          BIT,
+    @FileHash         NVARCHAR(64)
+AS
+BEGIN
+    UPDATE dbo.ManualTranBuffer
+    SET [Run Date]           = @RunDate,
+        Account              = @Account,
+        [Action]             = @Action,
+        Symbol               = @Symbol,
+        [Description]        = @Description,
+        [Type]               = @Type,
+        [Exchange Quantity]  = @ExchangeQuantity,
+        [Exchange Currency]  = @ExchangeCurrency,
+        Quantity             = @Quantity,
+        Currency             = @Currency,
+        Price                = @Price,
+        [Exchange Rate]      = @ExchangeRate,
+        Commission           = @Commission,
+        Fees                 = @Fees,
+        [Accrued Interest]   = @AccruedInterest,
+        Amount               = @Amount,
+        [Settlement Date]    = @SettlementDate,
+        AccountId            = @AccountId,
+        SecurityId           = @SecurityId,
+        TranTypeId           = @TranTypeId,
+        isOption             = @IsOption,
+        securityTicker       = @SecurityTicker,
+        StrikePrice          = @StrikePrice,
+        optiontype           = @OptionType,
+        ProcessingStatus     = @ProcessingStatus,
+        ProcessingNote       = @ProcessingNote,
+        Entered              = ISNULL(@Entered, 0),
+        FileHash             = @FileHash
+    WHERE Id = @Id;
+END

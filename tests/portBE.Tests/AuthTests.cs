@@ -1,0 +1,56 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.Data.Sqlite;
+using portBE.Data;
+using portBE.Models;
+using Xunit;
+
+namespace portBE.Tests;
+
+public class AuthTests
+{
+    [Fact]
+    public async Task SetClientUserPointsThatClientsRequestsAtTheUsersDatabase()
+    {
+        // The user's own database holds one asset type the program's database lacks
+        var clientDb = Path.Combine(Path.GetTempPath(), $"client{Guid.NewGuid():N}.db");
+        using (var seed = new SqliteConnection($"Data Source={clientDb}"))
+        {
+            seed.Open();
+            using var command = seed.CreateCommand();
+            command.CommandText = "CREATE TABLE AssetType (Id INTEGER PRIMARY KEY, Description TEXT); INSERT INTO AssetType VALUES (7, 'FromClientDb');";
+            command.ExecuteNonQuery();
+        }
+        using var factory = new SqliteFactory();
+        await factory.WithContext<ApplicationDbContext>(_ => Task.CompletedTask);
+        var userId = 0;
+        await factory.WithContext<AuthDbContext>(async auth =>
+        {
+            var user = new AuthUserInfo { Description = "ann", PasswordHash = new byte[32], PasswordSalt = new byte[32], DBConnection = $"Data Source={clientDb}" };
+            auth.UserInfos.Add(user);
+            await auth.SaveChangesAsync();
+            userId = user.Id;
+        });
+        var client = factory.CreateClient();
+
+        var unknown = await client.PostAsJsonAsync("/api/Auth/setClientUser", new { clientId = "tab-1", userInfoId = userId + 1 });
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        var known = await client.PostAsJsonAsync("/api/Auth/setClientUser", new { clientId = "tab-1", userInfoId = userId });
+        Assert.Equal(HttpStatusCode.OK, known.StatusCode);
+
+        var withHeader = new HttpRequestMessage(HttpMethod.Get, "/api/AssetType");
+        withHeader.Headers.Add("X-Client-Id", "tab-1");
+        Assert.Contains("FromClientDb", await (await client.SendAsync(withHeader)).Content.ReadAsStringAsync());
+        Assert.DoesNotContain("FromClientDb", await client.GetStringAsync("/api/AssetType"));
+    }
+
+    [Fact]
+    public async Task RegisterUserRejectsAnInvalidBodyBeforeTheDatabase()
+    {
+        using var factory = new PortBEFactory();
+        var response = await factory.CreateClient().PostAsJsonAsync("/api/Auth/registerUser",
+            new { description = "ann", password = "secret", passPhrase = "phrase", email = "not-an-email" });
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+}
