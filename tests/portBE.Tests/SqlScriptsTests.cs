@@ -41,4 +41,21 @@ public class SqlScriptsTests
         }
         Assert.Empty(failures);
     }
+
+    [Fact]
+    public void EveryProcedureTheCodeCallsIsCreatedByAScript()
+    {
+        var src = Path.GetDirectoryName(SqlFolder());
+        var calls = new[] { @"EXEC(?:UTE)?\s+(?:\[?dbo\]?\.)?\[?(\w+)", @"SqlCommand\(\s*""(\w+)""", @"[Ss]pName\s*=\s*""(\w+)""" };
+        var called = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
+            .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
+            .SelectMany(f => calls.SelectMany(p => Regex.Matches(File.ReadAllText(f), p).Select(m => m.Groups[1].Value)))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var created = Directory.GetFiles(Path.Combine(SqlFolder(), "SQL"), "*.sql")
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"CREATE\s+OR\s+ALTER\s+PROCEDURE\s+(?:\[?dbo\]?\.)?\[?(\w+)", RegexOptions.IgnoreCase).Select(m => m.Groups[1].Value))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        Assert.True(called.Count > 100);
+        Assert.Empty(called.Where(n => !created.Contains(n)).OrderBy(n => n));
+    }
 }

@@ -17,7 +17,7 @@ IF OBJECT_ID(N'dbo.ManualTranBuffer', N'U') IS NULL
         Quantity           DECIMAL(18,4)  NULL,
         Currency           NVARCHAR(10)   NULL,
         Price              DECIMAL(18,4)  NULL,
-        [Exchange Rate]    DECIMAL(18,4)  NULL,
+        [Exchange Rate]    DECIMAL(18,6)  NULL,
         Commission         DECIMAL(18,4)  NULL,
         Fees               DECIMAL(18,4)  NULL,
         [Accrued Interest] DECIMAL(18,4)  NULL,

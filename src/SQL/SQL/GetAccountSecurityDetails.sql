@@ -1,6 +1,7 @@
 -- GetAccountSecurityDetails: every position held in the accounts of the portfolio, with its price, market value
 -- and share (percent, float) of the portfolio total.
--- Price = latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+-- Price = latest Price.ClosePrice up to today (Security.Price when the security has
+-- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetAccountSecurityDetails
     @PortfolioId int
 AS
@@ -14,8 +15,8 @@ BEGIN
                ISNULL(s.Symbol, N'') AS Symbol,
                ISNULL(s.Description, N'') AS Security,
                p.Quantity,
-               CAST(COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 5)) AS Price,
-               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+               CAST(px.UnitPrice AS decimal(18, 5)) AS Price,
+               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
         FROM dbo.Position p
         JOIN dbo.Account a ON a.Id = p.AccountId
         JOIN dbo.Security s ON s.Id = p.SecurityId
@@ -26,6 +27,11 @@ BEGIN
               AND pr.AsOfDate < @Tomorrow
             ORDER BY pr.AsOfDate DESC, pr.Id DESC
         ) lp
+        CROSS APPLY (
+            -- The account's cash security counts at 1 per unit
+            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+        ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0
     ),

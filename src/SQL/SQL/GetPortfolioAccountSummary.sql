@@ -1,6 +1,7 @@
 -- GetPortfolioAccountSummary: current value of every account of the portfolio that holds positions,
 -- with its share of the portfolio total.
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+-- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
+-- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioAccountSummary
     @PortfolioId int
 AS
@@ -11,7 +12,7 @@ BEGIN
 
     WITH Holding AS (
         SELECT p.AccountId,
-               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
         FROM dbo.Position p
         JOIN dbo.Account a ON a.Id = p.AccountId
         JOIN dbo.Security s ON s.Id = p.SecurityId
@@ -22,6 +23,11 @@ BEGIN
               AND pr.AsOfDate < @Tomorrow
             ORDER BY pr.AsOfDate DESC, pr.Id DESC
         ) lp
+        CROSS APPLY (
+            -- The account's cash security counts at 1 per unit
+            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+        ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0
     ),

@@ -2,7 +2,8 @@
 -- A security's value is split over its asset sub types (AssetSubTypeId1..3 by AssetSubType1..3Percent, a sub type
 -- counting for its own AssetSubType.AssetTypeId); the share not given to a sub type stays with the security's asset
 -- type (SubTypeDescription NULL). Securities without an asset type show as 'Unassigned'.
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+-- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
+-- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioAllocation
     @PortfolioId int
 AS
@@ -13,7 +14,7 @@ BEGIN
 
     WITH Holding AS (
         SELECT p.SecurityId,
-               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
         FROM dbo.Position p
         JOIN dbo.Account a ON a.Id = p.AccountId
         JOIN dbo.Security s ON s.Id = p.SecurityId
@@ -24,6 +25,11 @@ BEGIN
               AND pr.AsOfDate < @Tomorrow
             ORDER BY pr.AsOfDate DESC, pr.Id DESC
         ) lp
+        CROSS APPLY (
+            -- The account's cash security counts at 1 per unit
+            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+        ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0
     ),

@@ -2,7 +2,8 @@
 -- cost (Position.Quantity x AverageCost), gain/loss and gain/loss percent of cost.
 -- Value and cost of a security are split over its asset sub types as in GetPortfolioAllocation (the share not
 -- given to a sub type stays with the asset type, SubTypeDescription NULL; no asset type shows as 'Unassigned').
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+-- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
+-- no Price row; the account's cash security, Account.SecurityIdCash, at 1, its cost too, so cash has no gain).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioPerformance
     @PortfolioId int
 AS
@@ -13,8 +14,9 @@ BEGIN
 
     WITH Holding AS (
         SELECT p.SecurityId,
-               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue,
-               CAST(p.Quantity * ISNULL(p.AverageCost, 0) AS decimal(18, 2)) AS Cost
+               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue,
+               CAST(p.Quantity * CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                                      ELSE ISNULL(p.AverageCost, 0) END AS decimal(18, 2)) AS Cost
         FROM dbo.Position p
         JOIN dbo.Account a ON a.Id = p.AccountId
         JOIN dbo.Security s ON s.Id = p.SecurityId
@@ -25,6 +27,11 @@ BEGIN
               AND pr.AsOfDate < @Tomorrow
             ORDER BY pr.AsOfDate DESC, pr.Id DESC
         ) lp
+        CROSS APPLY (
+            -- The account's cash security counts at 1 per unit
+            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+        ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0
     ),

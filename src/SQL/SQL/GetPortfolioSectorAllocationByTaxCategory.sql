@@ -3,7 +3,8 @@
 -- matching accounts with Account.Taxable, TaxDeferred or TaxPaid set; any other value gives no rows.
 -- A security's value is split over its sectors by SectorAllocation.Percentage; the share without a sector shows
 -- as 'Unassigned' (last).
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+-- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
+-- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioSectorAllocationByTaxCategory
     @PortfolioId int,
     @TaxCategory nvarchar(20)
@@ -15,7 +16,7 @@ BEGIN
 
     WITH Holding AS (
         SELECT p.SecurityId,
-               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
         FROM dbo.Position p
         JOIN dbo.Account a ON a.Id = p.AccountId
         JOIN dbo.Security s ON s.Id = p.SecurityId
@@ -26,6 +27,11 @@ BEGIN
               AND pr.AsOfDate < @Tomorrow
             ORDER BY pr.AsOfDate DESC, pr.Id DESC
         ) lp
+        CROSS APPLY (
+            -- The account's cash security counts at 1 per unit
+            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+        ) px
         WHERE a.PortfolioId = @PortfolioId
           AND (   (LOWER(@TaxCategory) = N'taxable'      AND a.Taxable = 1)
                OR (LOWER(@TaxCategory) = N'tax-deferred' AND a.TaxDeferred = 1)

@@ -2,7 +2,8 @@
 -- share of the account total.
 -- A security's value is split over its sectors by SectorAllocation.Percentage; the share without a sector shows
 -- as 'Unassigned' (last).
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+-- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
+-- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioSectorAllocationForAccount
     @PortfolioId int,
     @AccountId int
@@ -14,7 +15,7 @@ BEGIN
 
     WITH Holding AS (
         SELECT p.SecurityId,
-               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
         FROM dbo.Position p
         JOIN dbo.Account a ON a.Id = p.AccountId
         JOIN dbo.Security s ON s.Id = p.SecurityId
@@ -25,6 +26,11 @@ BEGIN
               AND pr.AsOfDate < @Tomorrow
             ORDER BY pr.AsOfDate DESC, pr.Id DESC
         ) lp
+        CROSS APPLY (
+            -- The account's cash security counts at 1 per unit
+            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+        ) px
         WHERE a.PortfolioId = @PortfolioId
           AND a.Id = @AccountId
           AND p.Quantity <> 0

@@ -3,7 +3,8 @@
 -- A security's value is split over its sectors by SectorAllocation.Percentage; the share without a sector shows
 -- as 'Unassigned' (SectorId NULL, TargetPercent 0). Held sectors the model does not target have TargetPercent 0;
 -- targeted sectors the portfolio does not hold have CurrentValue 0. No rows when the portfolio holds no positions.
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has no Price row).
+-- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
+-- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetSectorRebalValues
     @PortfolioId int,
     @SectorModelId int
@@ -15,7 +16,7 @@ BEGIN
 
     WITH Holding AS (
         SELECT p.SecurityId,
-               CAST(p.Quantity * COALESCE(lp.ClosePrice, s.Price, 0) AS decimal(18, 2)) AS MarketValue
+               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
         FROM dbo.Position p
         JOIN dbo.Account a ON a.Id = p.AccountId
         JOIN dbo.Security s ON s.Id = p.SecurityId
@@ -26,6 +27,11 @@ BEGIN
               AND pr.AsOfDate < @Tomorrow
             ORDER BY pr.AsOfDate DESC, pr.Id DESC
         ) lp
+        CROSS APPLY (
+            -- The account's cash security counts at 1 per unit
+            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
+                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+        ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0
     ),

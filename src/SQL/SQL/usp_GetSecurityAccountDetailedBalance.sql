@@ -1,7 +1,8 @@
 -- usp_GetSecurityAccountDetailedBalance: the balance of one account as of @ReportDate (the whole day counts), one
--- row per holding and a closing 'Total' row; it details what usp_SecurityTran_CloseBalV2 sums for the same date.
+-- row per holding and a closing 'Total' row; it details the balance usp_SecurityTran_CloseBalV2 gives for the date.
 -- Quantity held = quantities of the account's SecurityTran rows dated on or before the date, signed by
--- TranType.AddOrSubtract ('subtract' negative, anything else positive); holdings that net to 0 are left out.
+-- TranType.AddOrSubtract ('subtract' negative, anything else positive); option rows (SecurityTran.IsOption or
+-- TranType.isOption) are left out; holdings that net to 0 are left out.
 -- RowType 'Security': price = latest Price.ClosePrice on or before the date, PriceDate = its AsOfDate; without
 --   such a Price row, Price is NULL, PriceDate the report date and MarketValue 0.
 -- RowType 'Cash': the account's cash security (Account.SecurityIdCash); its quantity is the amount, Price NULL,
@@ -25,6 +26,9 @@ BEGIN
         LEFT JOIN dbo.TranType tt ON tt.Id = st.TranTypeId
         WHERE st.AccountId = @AccountId
           AND st.TranDate < @NextDay
+          -- Option rows carry the underlying's SecurityId and a quantity of contracts, not shares
+          AND st.IsOption = 0
+          AND ISNULL(tt.isOption, 0) = 0
         GROUP BY st.SecurityId
         HAVING SUM(CASE WHEN tt.AddOrSubtract = N'subtract' THEN -st.Quantity ELSE st.Quantity END) <> 0
     ),

@@ -29,6 +29,8 @@ BEGIN
 
     BEGIN TRANSACTION;
 
+    SET @Id = NULL;
+
     SELECT @Id = Id
     FROM dbo.DividendTran WITH (UPDLOCK, HOLDLOCK)
     WHERE PortfolioId = @PortfolioId

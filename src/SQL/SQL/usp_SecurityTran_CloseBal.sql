@@ -1,7 +1,10 @@
 -- usp_SecurityTran_CloseBal
--- Returns the closing balance of account @AccountId on @EndDate: the sum of the quantities of its
--- security transactions dated on or before that day, signed by TranType.AddOrSubtract ('subtract'
--- negative, anything else positive). One row, one decimal column, 0 when there is nothing to sum.
+-- Returns the closing balance of account @AccountId on @EndDate as one decimal value: the value of what the
+-- account holds from its security transactions dated on or before that day, i.e. the TotalBalance of
+-- usp_SecurityTran_CloseBalV2 for the same date:
+--   net quantity per security = quantities signed by TranType.AddOrSubtract ('subtract' negative, anything else
+--   positive); the account's cash security (Account.SecurityIdCash) counts at its quantity, every other security
+--   at quantity x latest Price.ClosePrice on or before that day (0 when no price). One row, 0 when nothing to sum.
 CREATE OR ALTER PROCEDURE dbo.usp_SecurityTran_CloseBal
     @AccountId INT,
     @EndDate   DATETIME
@@ -9,11 +12,29 @@ AS
 BEGIN
     SET NOCOUNT ON;
 
+    DECLARE @Cutoff DATETIME2 = DATEADD(DAY, 1, CAST(@EndDate AS DATE));
+    DECLARE @CashSecurityId INT = (SELECT SecurityIdCash FROM dbo.Account WHERE Id = @AccountId);
+
+    WITH Holding AS (
+        SELECT
+            st.SecurityId,
+            SUM(CASE WHEN tt.AddOrSubtract = N'subtract'
+                     THEN -st.Quantity ELSE st.Quantity END) AS Quantity
+        FROM dbo.SecurityTran AS st
+        LEFT JOIN dbo.TranType AS tt ON tt.Id = st.TranTypeId
+        WHERE st.AccountId = @AccountId
+          AND st.TranDate < @Cutoff
+        GROUP BY st.SecurityId
+    )
     SELECT
-        ISNULL(SUM(CASE WHEN tt.AddOrSubtract = N'subtract'
-                        THEN -st.Quantity ELSE st.Quantity END), 0) AS ClosingBalance
-    FROM dbo.SecurityTran AS st
-    LEFT JOIN dbo.TranType AS tt ON tt.Id = st.TranTypeId
-    WHERE st.AccountId = @AccountId
-      AND st.TranDate < DATEADD(DAY, 1, CAST(@EndDate AS DATE));
+        CAST(ISNULL(SUM(CASE WHEN h.SecurityId = @CashSecurityId THEN h.Quantity
+                             ELSE h.Quantity * ISNULL(p.ClosePrice, 0) END), 0) AS DECIMAL(18,2)) AS ClosingBalance
+    FROM Holding AS h
+    OUTER APPLY (
+        SELECT TOP (1) pr.ClosePrice
+        FROM dbo.Price AS pr
+        WHERE pr.SecurityId = h.SecurityId
+          AND pr.AsOfDate < @Cutoff
+        ORDER BY pr.AsOfDate DESC
+    ) AS p;
 END

@@ -1,7 +1,7 @@
 -- usp_SelectSecurityTransForSwapUtility
 -- Returns the security transactions of account @AccountId (only security @SecurityId when it is not NULL)
 -- with security symbol/description and transaction-type mnemonic/description, newest first.
--- ImportEntry = 1 when a SecurityTranImportBuffer row points at the transaction (securityTranId).
+-- ImportEntry = SecurityTran.ImportEntry (RunFirst/SecurityTran.sql; 1 = posted by the import), NULL read as 0.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectSecurityTransForSwapUtility
     @AccountId  INT,
     @SecurityId INT = NULL
@@ -29,10 +29,7 @@ BEGIN
         st.StrikePrice,
         st.ExpiryDate,
         st.SecurityPrice,
-        CAST(CASE WHEN EXISTS (SELECT 1
-                               FROM dbo.SecurityTranImportBuffer AS b
-                               WHERE b.securityTranId = st.Id)
-                  THEN 1 ELSE 0 END AS BIT) AS ImportEntry
+        CAST(ISNULL(st.ImportEntry, 0) AS BIT) AS ImportEntry
     FROM dbo.SecurityTran AS st
     LEFT JOIN dbo.Security AS s  ON s.Id  = st.SecurityId
     LEFT JOIN dbo.TranType AS tt ON tt.Id = st.TranTypeId

@@ -15,7 +15,7 @@ CREATE OR ALTER PROCEDURE dbo.usp_UpdateManualTranBuffer
     @Quantity         DECIMAL(18,4),
     @Currency         NVARCHAR(10),
     @Price            DECIMAL(18,4),
-    @ExchangeRate     DECIMAL(18,4),
+    @ExchangeRate     DECIMAL(18,6),
     @Commission       DECIMAL(18,4),
     @Fees             DECIMAL(18,4),
     @AccruedInterest  DECIMAL(18,4),

@@ -471,7 +471,7 @@ namespace portBE.Controllers
                     
                     -- Sell transaction stats (sells that have dispositions)
                     SELECT 
-                        @TotalSellTrans = COUNT(*),
+                        @TotalSellTrans = COUNT(DISTINCT st.Id),
                         @SellsProcessed = COUNT(DISTINCT tld.SecurityTranId)
                     FROM SecurityTran st
                     INNER JOIN TranType tt ON st.TranTypeId = tt.Id
