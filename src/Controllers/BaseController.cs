@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
 using portBE.Data;
 using portBE.Repositories;
 
@@ -77,14 +78,13 @@ namespace portBE.Controllers
 
             try
             {
-                var existing = await _repository.GetByIdAsync(id);
-                if (existing == null)
-                {
-                    return NotFound();
-                }
-                _context.Entry(existing).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
                 await _repository.UpdateAsync(entity);
                 return NoContent();
+            }
+            catch (DbUpdateConcurrencyException)
+            {
+                // No row with that id
+                return NotFound();
             }
             catch (Exception ex)
             {

@@ -18,4 +18,15 @@ public class StartTests
         Assert.True(body.GetProperty("backendRunning").GetBoolean());
         Assert.False(body.GetProperty("canConnectToDatabase").GetBoolean());
     }
+
+    [Fact]
+    public async Task ReinitializeReportsTheFailedInitialization()
+    {
+        using var factory = new PortBEFactory();
+        var response = await factory.CreateClient().PostAsync("/api/Database/reinitialize", null);
+
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Database initialization completed with errors. Check logs.", body.GetProperty("message").GetString());
+    }
 }

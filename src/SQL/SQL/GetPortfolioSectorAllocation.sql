@@ -1,10 +1,18 @@
 -- GetPortfolioSectorAllocation: current value of the portfolio per sector, with its share of the total.
+-- Optional filters (default NULL = all accounts of the portfolio), used by the two variants that call it:
+--   @AccountId   only that account of the portfolio (GetPortfolioSectorAllocationForAccount);
+--   @TaxCategory only the accounts of one tax category (GetPortfolioSectorAllocationByTaxCategory): 'taxable',
+--                'tax-deferred' or 'tax-paid' (any casing), matching Account.Taxable, TaxDeferred or TaxPaid set;
+--                any other value gives no rows.
+-- The total and the percentages are over the accounts read.
 -- A security's value is split over its sectors by SectorAllocation.Percentage; the share without a sector shows
 -- as 'Unassigned' (last).
 -- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
 -- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioSectorAllocation
-    @PortfolioId int
+    @PortfolioId int,
+    @AccountId int = NULL,
+    @TaxCategory nvarchar(20) = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -30,6 +38,11 @@ BEGIN
                         ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
+          AND (@AccountId IS NULL OR a.Id = @AccountId)
+          AND (   @TaxCategory IS NULL
+               OR (LOWER(@TaxCategory) = N'taxable'      AND a.Taxable = 1)
+               OR (LOWER(@TaxCategory) = N'tax-deferred' AND a.TaxDeferred = 1)
+               OR (LOWER(@TaxCategory) = N'tax-paid'     AND a.TaxPaid = 1))
           AND p.Quantity <> 0
     ),
     Part AS (

@@ -1,9 +1,7 @@
 -- GetPortfolioSectorAllocationForAccount: current value per sector of one account of the portfolio, with its
 -- share of the account total.
--- A security's value is split over its sectors by SectorAllocation.Percentage; the share without a sector shows
--- as 'Unassigned' (last).
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
+-- Same computation, columns and order as GetPortfolioSectorAllocation (see its header), which it calls narrowed to
+-- @AccountId. As before, an account outside @PortfolioId, or a NULL @AccountId, gives no rows.
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioSectorAllocationForAccount
     @PortfolioId int,
     @AccountId int
@@ -11,64 +9,11 @@ AS
 BEGIN
     SET NOCOUNT ON;
 
-    DECLARE @Tomorrow date = DATEADD(DAY, 1, CAST(GETDATE() AS date));
+    -- NULL would mean "every account" to GetPortfolioSectorAllocation; here it matches no account, as it always did
+    IF @AccountId IS NULL
+        SET @PortfolioId = NULL;
 
-    WITH Holding AS (
-        SELECT p.SecurityId,
-               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
-        FROM dbo.Position p
-        JOIN dbo.Account a ON a.Id = p.AccountId
-        JOIN dbo.Security s ON s.Id = p.SecurityId
-        OUTER APPLY (
-            SELECT TOP (1) pr.ClosePrice
-            FROM dbo.Price pr
-            WHERE pr.SecurityId = p.SecurityId
-              AND pr.AsOfDate < @Tomorrow
-            ORDER BY pr.AsOfDate DESC, pr.Id DESC
-        ) lp
-        CROSS APPLY (
-            -- The account's cash security counts at 1 per unit
-            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
-        ) px
-        WHERE a.PortfolioId = @PortfolioId
-          AND a.Id = @AccountId
-          AND p.Quantity <> 0
-    ),
-    Part AS (
-        SELECT sa.SectorId,
-               h.MarketValue * sa.Percentage / 100 AS CurrentValue
-        FROM Holding h
-        JOIN dbo.SectorAllocation sa ON sa.SecurityId = h.SecurityId
-        UNION ALL
-        -- The share of a security not allocated to a sector
-        SELECT NULL,
-               h.MarketValue * (100 - ISNULL(al.Allocated, 0)) / 100
-        FROM Holding h
-        OUTER APPLY (
-            SELECT SUM(sa.Percentage) AS Allocated
-            FROM dbo.SectorAllocation sa
-            WHERE sa.SecurityId = h.SecurityId
-        ) al
-        WHERE ISNULL(al.Allocated, 0) < 100
-    ),
-    Curr AS (
-        SELECT SectorId, SUM(CurrentValue) AS CurrentValue
-        FROM Part
-        GROUP BY SectorId
-    ),
-    Total AS (
-        SELECT SUM(CurrentValue) AS TotalValue
-        FROM Curr
-    )
-    SELECT CASE WHEN c.SectorId IS NULL THEN N'Unassigned' ELSE ISNULL(sec.Description, N'') END AS SectorDescription,
-           CAST(c.CurrentValue AS decimal(18, 2)) AS CurrentValue,
-           CAST(CASE WHEN t.TotalValue = 0 THEN 0
-                     ELSE 100 * c.CurrentValue / t.TotalValue END AS decimal(18, 4)) AS CurrentPercent
-    FROM Curr c
-    CROSS JOIN Total t
-    LEFT JOIN dbo.Sector sec ON sec.Id = c.SectorId
-    ORDER BY CASE WHEN c.SectorId IS NULL THEN 1 ELSE 0 END,
-             sec.SortOrder,
-             SectorDescription;
+    EXEC dbo.GetPortfolioSectorAllocation
+        @PortfolioId = @PortfolioId,
+        @AccountId = @AccountId;
 END

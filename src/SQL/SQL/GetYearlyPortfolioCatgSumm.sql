@@ -1,10 +1,13 @@
 -- GetYearlyPortfolioCatgSumm
--- Income and expense of the accounts of a portfolio for one calendar year: FinTran amounts per section (the FinTranType
--- description, e.g. Income, Expense, Dividend) and FinCatg, one column per month, the year's total and its
--- share of the section's total. Transfers (pay deposits, 401K moves) are neither income nor expense and are left out.
+-- Income and expense of the accounts of a portfolio, or of the one account @AccountId of it when given (optional,
+-- default NULL: GetYearlyAccountCatgSumm calls it so), for one calendar year: FinTran amounts per section (the
+-- FinTranType description, e.g. Income, Expense, Dividend) and FinCatg, one column per month, the year's total and
+-- its share of the section's total over the accounts read. Transfers (pay deposits, 401K moves) are neither income
+-- nor expense and are left out.
 CREATE OR ALTER PROCEDURE dbo.GetYearlyPortfolioCatgSumm
     @PortfolioId int,
-    @Year int
+    @Year int,
+    @AccountId int = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -35,6 +38,7 @@ BEGIN
         LEFT JOIN dbo.FinTranType ftt ON ftt.Id = ft.FinTranTypeId
         LEFT JOIN dbo.FinCatg fc ON fc.Id = ft.FinCatgId
         WHERE a.PortfolioId = @PortfolioId
+          AND (@AccountId IS NULL OR ft.AccountId = @AccountId)
           AND ft.TranDate >= @YearStart
           AND ft.TranDate < @NextYearStart
           AND ISNULL(ftt.Description, N'') <> N'Transfer'

@@ -1,5 +1,6 @@
 -- usp_SelectOverallReturnAnalysisAllAccounts
--- Return since acquisition of all accounts of a portfolio, one row per security ever traded, as of @AsOfDate:
+-- Return since acquisition of all accounts of a portfolio, or of the one account @AccountId of it when given (optional,
+-- default NULL: usp_SelectOverallReturnAnalysis calls it so), one row per security ever traded, as of @AsOfDate:
 --   AcquisitionDate    = first tax lot's TradeDate (else the first SecurityTran of the security)
 --   CurrentQuantity    = shares held at @AsOfDate (SecurityTran quantities signed by TranType.AddOrSubtract;
 --                        option rows and cash dividends (DV) move no shares)
@@ -12,7 +13,8 @@
 --                        or more, else TotalReturnPercent.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectOverallReturnAnalysisAllAccounts
     @PortfolioId int,
-    @AsOfDate date
+    @AsOfDate date,
+    @AccountId int = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -21,7 +23,7 @@ BEGIN
 
     DECLARE @Accounts TABLE (AccountId int PRIMARY KEY);
     INSERT INTO @Accounts (AccountId)
-    SELECT Id FROM dbo.Account WHERE PortfolioId = @PortfolioId;
+    SELECT Id FROM dbo.Account WHERE PortfolioId = @PortfolioId AND (@AccountId IS NULL OR Id = @AccountId);
 
     WITH Holding AS (
         SELECT

@@ -1,16 +1,7 @@
 -- usp_SelectTimeWeightedReturn
--- Year-to-date return of one account, one row per security, from 1 January of @AsOfDate's year through @AsOfDate:
---   BeginningMV   = shares held before 1 January x latest ClosePrice before 1 January
---   EndingMV      = shares held at @AsOfDate x latest ClosePrice on or before @AsOfDate
---   BeginningCost = cost of the tax lots still held on 1 January (TaxLot.Amount less the cost of earlier dispositions)
---   NetCashFlows  = money put into the security in the period: buys minus sells (SecurityTran MarketValue)
---   TotalReturn   = MVChange - NetCashFlows + TotalDividends + NetOptionsAmount.
---                   NetCapitalGains (TaxLotDisposition.GainLoss in the period) is shown for reference: a sale's gain is
---                   already part of MVChange - NetCashFlows and is not added twice.
---   TWRPercent    = TotalReturn / (BeginningMV + cash flows weighted by the part of the period they were invested) x 100
---                   (Modified Dietz), 0 when that base is not positive.
--- Shares: SecurityTran quantities signed by TranType.AddOrSubtract; option rows and cash dividends (DV) move no shares.
--- Dividends: DividendTran months of the year up to @AsOfDate's month. Options: premiums received minus premiums paid.
+-- Year-to-date return of one account, one row per security, from 1 January of @AsOfDate's year through @AsOfDate.
+-- Same computation, columns and order as usp_SelectTimeWeightedReturnAllAccounts (see its header for the columns),
+-- which it calls narrowed to @AccountId (with the account's own PortfolioId). An unknown or NULL @AccountId gives no rows.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectTimeWeightedReturn
     @AccountId int,
     @AsOfDate date
@@ -18,150 +9,11 @@ AS
 BEGIN
     SET NOCOUNT ON;
 
-    DECLARE @PeriodStart date = DATEFROMPARTS(YEAR(@AsOfDate), 1, 1);
-    DECLARE @PeriodEnd date = DATEADD(day, 1, @AsOfDate);            -- first day after the period
-    DECLARE @PeriodDays int = DATEDIFF(day, @PeriodStart, @PeriodEnd);
+    DECLARE @PortfolioId int;
+    SELECT @PortfolioId = PortfolioId FROM dbo.Account WHERE Id = @AccountId;
 
-    DECLARE @Accounts TABLE (AccountId int PRIMARY KEY);
-    INSERT INTO @Accounts (AccountId)
-    SELECT Id FROM dbo.Account WHERE Id = @AccountId;
-
-    WITH ShareTran AS (
-        SELECT
-            st.SecurityId,
-            st.TranDate,
-            CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.Quantity) ELSE ABS(st.Quantity) END AS SignedQuantity,
-            CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.MarketValue) ELSE ABS(st.MarketValue) END AS CashFlow
-        FROM dbo.SecurityTran st
-        JOIN @Accounts a ON a.AccountId = st.AccountId
-        JOIN dbo.TranType tt ON tt.Id = st.TranTypeId
-        WHERE st.TranDate < @PeriodEnd
-          AND st.IsOption = 0
-          AND ISNULL(tt.isOption, 0) = 0
-          AND ISNULL(tt.forSecurity, 1) = 1
-          AND ISNULL(tt.Mnemonic, '') <> 'DV'
-    ),
-    Holding AS (
-        SELECT
-            SecurityId,
-            SUM(CASE WHEN TranDate < @PeriodStart THEN SignedQuantity ELSE 0 END) AS OpeningQuantity,
-            SUM(SignedQuantity) AS EndingQuantity,
-            SUM(CASE WHEN TranDate >= @PeriodStart THEN CashFlow ELSE 0 END) AS NetCashFlows,
-            SUM(CASE WHEN TranDate >= @PeriodStart
-                     THEN CashFlow * DATEDIFF(day, TranDate, @PeriodEnd) / @PeriodDays
-                     ELSE 0 END) AS WeightedCashFlows
-        FROM ShareTran
-        GROUP BY SecurityId
-    ),
-    OpeningCost AS (
-        SELECT
-            tl.SecurityId,
-            SUM(tl.Amount - ISNULL(sold.CostBasis, 0)) AS BeginningCost
-        FROM dbo.TaxLot tl
-        JOIN @Accounts a ON a.AccountId = tl.AccountId
-        OUTER APPLY (SELECT SUM(tld.CostBasis) AS CostBasis
-                     FROM dbo.TaxLotDisposition tld
-                     WHERE tld.TaxLotId = tl.Id AND tld.DispositionDate < @PeriodStart) sold
-        WHERE tl.TradeDate < @PeriodStart
-        GROUP BY tl.SecurityId
-    ),
-    Dividend AS (
-        SELECT
-            d.SecurityId,
-            SUM(m.Amount) AS TotalDividends
-        FROM dbo.DividendTran d
-        JOIN @Accounts a ON a.AccountId = d.AccountId
-        CROSS APPLY (VALUES (1, d.Month01), (2, d.Month02), (3, d.Month03), (4, d.Month04),
-                            (5, d.Month05), (6, d.Month06), (7, d.Month07), (8, d.Month08),
-                            (9, d.Month09), (10, d.Month10), (11, d.Month11), (12, d.Month12)) m (MonthNo, Amount)
-        WHERE d.[Year] = YEAR(@AsOfDate)
-          AND m.MonthNo <= MONTH(@AsOfDate)
-        GROUP BY d.SecurityId
-    ),
-    OptionAmount AS (
-        SELECT
-            st.SecurityId,
-            SUM(CASE WHEN tt.AddOrSubtract = N'subtract' THEN ABS(st.MarketValue) ELSE -ABS(st.MarketValue) END) AS NetOptionsAmount
-        FROM dbo.SecurityTran st
-        JOIN @Accounts a ON a.AccountId = st.AccountId
-        JOIN dbo.TranType tt ON tt.Id = st.TranTypeId
-        WHERE st.TranDate >= @PeriodStart
-          AND st.TranDate < @PeriodEnd
-          AND (st.IsOption = 1 OR tt.isOption = 1)
-        GROUP BY st.SecurityId
-    ),
-    Gain AS (
-        SELECT
-            tl.SecurityId,
-            SUM(tld.GainLoss) AS NetCapitalGains
-        FROM dbo.TaxLotDisposition tld
-        JOIN dbo.TaxLot tl ON tl.Id = tld.TaxLotId
-        JOIN @Accounts a ON a.AccountId = tl.AccountId
-        WHERE tld.DispositionDate >= @PeriodStart
-          AND tld.DispositionDate < @PeriodEnd
-        GROUP BY tl.SecurityId
-    ),
-    SecurityList AS (
-        SELECT SecurityId FROM Holding WHERE OpeningQuantity <> 0 OR EndingQuantity <> 0 OR NetCashFlows <> 0
-        UNION
-        SELECT SecurityId FROM Dividend WHERE TotalDividends <> 0
-        UNION
-        SELECT SecurityId FROM OptionAmount WHERE NetOptionsAmount <> 0
-        UNION
-        SELECT SecurityId FROM Gain WHERE NetCapitalGains <> 0
-    ),
-    Valued AS (
-        SELECT
-            ISNULL(s.Symbol, N'') AS Symbol,
-            ISNULL(s.Description, N'') AS SecurityDescription,
-            CAST(ISNULL(h.OpeningQuantity, 0) AS decimal(18,4)) AS OpeningQuantity,
-            CAST(ISNULL(h.EndingQuantity, 0) AS decimal(18,4)) AS EndingQuantity,
-            CAST(ISNULL(c.BeginningCost, 0) AS decimal(18,2)) AS BeginningCost,
-            CAST(ISNULL(h.OpeningQuantity, 0) * ISNULL(bp.ClosePrice, 0) AS decimal(18,2)) AS BeginningMV,
-            CAST(ISNULL(h.EndingQuantity, 0) * ISNULL(ep.ClosePrice, 0) AS decimal(18,2)) AS EndingMV,
-            CAST(ISNULL(d.TotalDividends, 0) AS decimal(18,2)) AS TotalDividends,
-            CAST(ISNULL(o.NetOptionsAmount, 0) AS decimal(18,2)) AS NetOptionsAmount,
-            CAST(ISNULL(g.NetCapitalGains, 0) AS decimal(18,2)) AS NetCapitalGains,
-            CAST(ISNULL(h.NetCashFlows, 0) AS decimal(18,2)) AS NetCashFlows,
-            CAST(ISNULL(h.WeightedCashFlows, 0) AS decimal(18,2)) AS WeightedCashFlows
-        FROM SecurityList sl
-        JOIN dbo.Security s ON s.Id = sl.SecurityId
-        LEFT JOIN Holding h ON h.SecurityId = sl.SecurityId
-        LEFT JOIN OpeningCost c ON c.SecurityId = sl.SecurityId
-        LEFT JOIN Dividend d ON d.SecurityId = sl.SecurityId
-        LEFT JOIN OptionAmount o ON o.SecurityId = sl.SecurityId
-        LEFT JOIN Gain g ON g.SecurityId = sl.SecurityId
-        OUTER APPLY (SELECT TOP (1) p.ClosePrice FROM dbo.Price p
-                     WHERE p.SecurityId = sl.SecurityId AND p.AsOfDate < @PeriodStart
-                     ORDER BY p.AsOfDate DESC) bp
-        OUTER APPLY (SELECT TOP (1) p.ClosePrice FROM dbo.Price p
-                     WHERE p.SecurityId = sl.SecurityId AND p.AsOfDate < @PeriodEnd
-                     ORDER BY p.AsOfDate DESC) ep
-    ),
-    Result AS (
-        SELECT
-            v.*,
-            CAST(v.EndingMV - v.BeginningMV AS decimal(18,2)) AS MVChange,
-            CAST(v.EndingMV - v.BeginningMV - v.NetCashFlows + v.TotalDividends + v.NetOptionsAmount AS decimal(18,2)) AS TotalReturn
-        FROM Valued v
-    )
-    SELECT
-        Symbol,
-        SecurityDescription,
-        OpeningQuantity,
-        EndingQuantity,
-        BeginningCost,
-        BeginningMV,
-        EndingMV,
-        MVChange,
-        TotalDividends,
-        NetOptionsAmount,
-        NetCapitalGains,
-        TotalReturn,
-        NetCashFlows,
-        CAST(CASE WHEN BeginningMV + WeightedCashFlows > 0
-                  THEN ROUND(TotalReturn * 100 / (BeginningMV + WeightedCashFlows), 2)
-                  ELSE 0 END AS decimal(18,2)) AS TWRPercent
-    FROM Result
-    ORDER BY Symbol;
+    EXEC dbo.usp_SelectTimeWeightedReturnAllAccounts
+        @PortfolioId = @PortfolioId,
+        @AsOfDate = @AsOfDate,
+        @AccountId = @AccountId;
 END

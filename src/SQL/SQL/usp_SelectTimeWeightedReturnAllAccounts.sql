@@ -1,5 +1,7 @@
 -- usp_SelectTimeWeightedReturnAllAccounts
--- Year-to-date return of all accounts of a portfolio, one row per security, from 1 January of @AsOfDate's year through @AsOfDate:
+-- Year-to-date return of all accounts of a portfolio, or of the one account @AccountId of it when given (optional,
+-- default NULL: usp_SelectTimeWeightedReturn calls it so), one row per security, from 1 January of @AsOfDate's year
+-- through @AsOfDate:
 --   BeginningMV   = shares held before 1 January x latest ClosePrice before 1 January
 --   EndingMV      = shares held at @AsOfDate x latest ClosePrice on or before @AsOfDate
 --   BeginningCost = cost of the tax lots still held on 1 January (TaxLot.Amount less the cost of earlier dispositions)
@@ -13,7 +15,8 @@
 -- Dividends: DividendTran months of the year up to @AsOfDate's month. Options: premiums received minus premiums paid.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectTimeWeightedReturnAllAccounts
     @PortfolioId int,
-    @AsOfDate date
+    @AsOfDate date,
+    @AccountId int = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -24,7 +27,7 @@ BEGIN
 
     DECLARE @Accounts TABLE (AccountId int PRIMARY KEY);
     INSERT INTO @Accounts (AccountId)
-    SELECT Id FROM dbo.Account WHERE PortfolioId = @PortfolioId;
+    SELECT Id FROM dbo.Account WHERE PortfolioId = @PortfolioId AND (@AccountId IS NULL OR Id = @AccountId);
 
     WITH ShareTran AS (
         SELECT

@@ -1,11 +1,7 @@
 -- usp_SelectYearlyPerformance
--- Yearly performance of one account, one row per security, for the calendar year @Year:
---   YearOpeningMV  = shares held before 1 January x latest ClosePrice before 1 January (YearBeginPrice)
---   YearClosingMV  = shares held at 31 December (Quantity) x latest ClosePrice on or before 31 December (YearEndPrice)
---   YearlyEarning  = MVChange + TotalDividends (DividendTran, the 12 months of the year)
---                  + NetOptionsAmount (option SecurityTran: premiums received minus premiums paid)
---                  + NetCapitalGains (TaxLotDisposition.GainLoss disposed in the year).
--- Shares: SecurityTran quantities signed by TranType.AddOrSubtract; option rows and cash dividends (DV) move no shares.
+-- Yearly performance of one account, one row per security, for the calendar year @Year.
+-- Same computation, columns and order as usp_SelectYearlyPerformanceAllAccounts (see its header for the columns),
+-- which it calls narrowed to @AccountId (with the account's own PortfolioId). An unknown or NULL @AccountId gives no rows.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectYearlyPerformance
     @AccountId int,
     @Year int
@@ -13,110 +9,11 @@ AS
 BEGIN
     SET NOCOUNT ON;
 
-    DECLARE @YearStart date = DATEFROMPARTS(@Year, 1, 1);
-    DECLARE @NextYearStart date = DATEFROMPARTS(@Year + 1, 1, 1);
+    DECLARE @PortfolioId int;
+    SELECT @PortfolioId = PortfolioId FROM dbo.Account WHERE Id = @AccountId;
 
-    DECLARE @Accounts TABLE (AccountId int PRIMARY KEY);
-    INSERT INTO @Accounts (AccountId)
-    SELECT Id FROM dbo.Account WHERE Id = @AccountId;
-
-    WITH Holding AS (
-        SELECT
-            st.SecurityId,
-            SUM(CASE WHEN st.TranDate < @YearStart
-                     THEN CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.Quantity) ELSE ABS(st.Quantity) END
-                     ELSE 0 END) AS OpeningQuantity,
-            SUM(CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.Quantity) ELSE ABS(st.Quantity) END) AS ClosingQuantity
-        FROM dbo.SecurityTran st
-        JOIN @Accounts a ON a.AccountId = st.AccountId
-        JOIN dbo.TranType tt ON tt.Id = st.TranTypeId
-        WHERE st.TranDate < @NextYearStart
-          AND st.IsOption = 0
-          AND ISNULL(tt.isOption, 0) = 0
-          AND ISNULL(tt.forSecurity, 1) = 1
-          AND ISNULL(tt.Mnemonic, '') <> 'DV'
-        GROUP BY st.SecurityId
-    ),
-    Dividend AS (
-        SELECT
-            d.SecurityId,
-            SUM(d.Month01 + d.Month02 + d.Month03 + d.Month04 + d.Month05 + d.Month06
-              + d.Month07 + d.Month08 + d.Month09 + d.Month10 + d.Month11 + d.Month12) AS TotalDividends
-        FROM dbo.DividendTran d
-        JOIN @Accounts a ON a.AccountId = d.AccountId
-        WHERE d.[Year] = @Year
-        GROUP BY d.SecurityId
-    ),
-    OptionAmount AS (
-        SELECT
-            st.SecurityId,
-            SUM(CASE WHEN tt.AddOrSubtract = N'subtract' THEN ABS(st.MarketValue) ELSE -ABS(st.MarketValue) END) AS NetOptionsAmount
-        FROM dbo.SecurityTran st
-        JOIN @Accounts a ON a.AccountId = st.AccountId
-        JOIN dbo.TranType tt ON tt.Id = st.TranTypeId
-        WHERE st.TranDate >= @YearStart
-          AND st.TranDate < @NextYearStart
-          AND (st.IsOption = 1 OR tt.isOption = 1)
-        GROUP BY st.SecurityId
-    ),
-    Gain AS (
-        SELECT
-            tl.SecurityId,
-            SUM(tld.GainLoss) AS NetCapitalGains
-        FROM dbo.TaxLotDisposition tld
-        JOIN dbo.TaxLot tl ON tl.Id = tld.TaxLotId
-        JOIN @Accounts a ON a.AccountId = tl.AccountId
-        WHERE tld.DispositionDate >= @YearStart
-          AND tld.DispositionDate < @NextYearStart
-        GROUP BY tl.SecurityId
-    ),
-    SecurityList AS (
-        SELECT SecurityId FROM Holding WHERE OpeningQuantity <> 0 OR ClosingQuantity <> 0
-        UNION
-        SELECT SecurityId FROM Dividend WHERE TotalDividends <> 0
-        UNION
-        SELECT SecurityId FROM OptionAmount WHERE NetOptionsAmount <> 0
-        UNION
-        SELECT SecurityId FROM Gain WHERE NetCapitalGains <> 0
-    ),
-    Valued AS (
-        SELECT
-            ISNULL(s.Symbol, N'') AS Symbol,
-            ISNULL(s.Description, N'') AS SecurityDescription,
-            CAST(ISNULL(h.ClosingQuantity, 0) AS decimal(18,4)) AS Quantity,
-            CAST(ISNULL(bp.ClosePrice, 0) AS decimal(18,5)) AS YearBeginPrice,
-            CAST(ISNULL(ep.ClosePrice, 0) AS decimal(18,5)) AS YearEndPrice,
-            CAST(ISNULL(h.OpeningQuantity, 0) * ISNULL(bp.ClosePrice, 0) AS decimal(18,2)) AS YearOpeningMV,
-            CAST(ISNULL(h.ClosingQuantity, 0) * ISNULL(ep.ClosePrice, 0) AS decimal(18,2)) AS YearClosingMV,
-            CAST(ISNULL(d.TotalDividends, 0) AS decimal(18,2)) AS TotalDividends,
-            CAST(ISNULL(o.NetOptionsAmount, 0) AS decimal(18,2)) AS NetOptionsAmount,
-            CAST(ISNULL(g.NetCapitalGains, 0) AS decimal(18,2)) AS NetCapitalGains
-        FROM SecurityList sl
-        JOIN dbo.Security s ON s.Id = sl.SecurityId
-        LEFT JOIN Holding h ON h.SecurityId = sl.SecurityId
-        LEFT JOIN Dividend d ON d.SecurityId = sl.SecurityId
-        LEFT JOIN OptionAmount o ON o.SecurityId = sl.SecurityId
-        LEFT JOIN Gain g ON g.SecurityId = sl.SecurityId
-        OUTER APPLY (SELECT TOP (1) p.ClosePrice FROM dbo.Price p
-                     WHERE p.SecurityId = sl.SecurityId AND p.AsOfDate < @YearStart
-                     ORDER BY p.AsOfDate DESC) bp
-        OUTER APPLY (SELECT TOP (1) p.ClosePrice FROM dbo.Price p
-                     WHERE p.SecurityId = sl.SecurityId AND p.AsOfDate < @NextYearStart
-                     ORDER BY p.AsOfDate DESC) ep
-    )
-    SELECT
-        Symbol,
-        SecurityDescription,
-        Quantity,
-        YearBeginPrice,
-        YearEndPrice,
-        YearOpeningMV,
-        YearClosingMV,
-        CAST(YearClosingMV - YearOpeningMV AS decimal(18,2)) AS MVChange,
-        TotalDividends,
-        NetOptionsAmount,
-        NetCapitalGains,
-        CAST(YearClosingMV - YearOpeningMV + TotalDividends + NetOptionsAmount + NetCapitalGains AS decimal(18,2)) AS YearlyEarning
-    FROM Valued
-    ORDER BY Symbol;
+    EXEC dbo.usp_SelectYearlyPerformanceAllAccounts
+        @PortfolioId = @PortfolioId,
+        @Year = @Year,
+        @AccountId = @AccountId;
 END

@@ -1,5 +1,6 @@
 -- usp_SelectYearlyPerformanceAllAccounts
--- Yearly performance of all accounts of a portfolio, one row per security, for the calendar year @Year:
+-- Yearly performance of all accounts of a portfolio, or of the one account @AccountId of it when given (optional,
+-- default NULL: usp_SelectYearlyPerformance calls it so), one row per security, for the calendar year @Year:
 --   YearOpeningMV  = shares held before 1 January x latest ClosePrice before 1 January (YearBeginPrice)
 --   YearClosingMV  = shares held at 31 December (Quantity) x latest ClosePrice on or before 31 December (YearEndPrice)
 --   YearlyEarning  = MVChange + TotalDividends (DividendTran, the 12 months of the year)
@@ -8,7 +9,8 @@
 -- Shares: SecurityTran quantities signed by TranType.AddOrSubtract; option rows and cash dividends (DV) move no shares.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectYearlyPerformanceAllAccounts
     @PortfolioId int,
-    @Year int
+    @Year int,
+    @AccountId int = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -18,7 +20,7 @@ BEGIN
 
     DECLARE @Accounts TABLE (AccountId int PRIMARY KEY);
     INSERT INTO @Accounts (AccountId)
-    SELECT Id FROM dbo.Account WHERE PortfolioId = @PortfolioId;
+    SELECT Id FROM dbo.Account WHERE PortfolioId = @PortfolioId AND (@AccountId IS NULL OR Id = @AccountId);
 
     WITH Holding AS (
         SELECT
