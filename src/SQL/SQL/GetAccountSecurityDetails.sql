@@ -1,9 +1,11 @@
 -- GetAccountSecurityDetails: every position held in the accounts of the portfolio, with its price, market value
--- and share (percent, float) of the portfolio total.
+-- and share (percent, float) of the portfolio total; or, with @AccountId (GetAccountSecurityDetailsForAccount calls it
+-- so), of that one account of the portfolio and its share of the account total.
 -- Price = latest Price.ClosePrice up to today (Security.Price when the security has
 -- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetAccountSecurityDetails
-    @PortfolioId int
+    @PortfolioId int,
+    @AccountId int = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -33,6 +35,7 @@ BEGIN
                         ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
+          AND (@AccountId IS NULL OR a.Id = @AccountId)
           AND p.Quantity <> 0
     ),
     Total AS (

@@ -1,7 +1,5 @@
 -- GetAccountSecurityDetailsForAccount: every position held in one account of the portfolio, with its price,
--- market value and share (percent, float) of the account total.
--- Price = latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
+-- market value and share (percent, float) of the account total: GetAccountSecurityDetails narrowed to @AccountId.
 CREATE OR ALTER PROCEDURE dbo.GetAccountSecurityDetailsForAccount
     @PortfolioId int,
     @AccountId int
@@ -9,47 +7,9 @@ AS
 BEGIN
     SET NOCOUNT ON;
 
-    DECLARE @Tomorrow date = DATEADD(DAY, 1, CAST(GETDATE() AS date));
+    -- A NULL account matches no account, as before (NULL means every account to GetAccountSecurityDetails)
+    IF @AccountId IS NULL
+        SET @PortfolioId = NULL;
 
-    WITH Holding AS (
-        SELECT COALESCE(a.Description, a.AccountNumber, N'') AS Account,
-               ISNULL(s.Symbol, N'') AS Symbol,
-               ISNULL(s.Description, N'') AS Security,
-               p.Quantity,
-               CAST(px.UnitPrice AS decimal(18, 5)) AS Price,
-               CAST(p.Quantity * px.UnitPrice AS decimal(18, 2)) AS MarketValue
-        FROM dbo.Position p
-        JOIN dbo.Account a ON a.Id = p.AccountId
-        JOIN dbo.Security s ON s.Id = p.SecurityId
-        OUTER APPLY (
-            SELECT TOP (1) pr.ClosePrice
-            FROM dbo.Price pr
-            WHERE pr.SecurityId = p.SecurityId
-              AND pr.AsOfDate < @Tomorrow
-            ORDER BY pr.AsOfDate DESC, pr.Id DESC
-        ) lp
-        CROSS APPLY (
-            -- The account's cash security counts at 1 per unit
-            SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
-        ) px
-        WHERE a.PortfolioId = @PortfolioId
-          AND a.Id = @AccountId
-          AND p.Quantity <> 0
-    ),
-    Total AS (
-        SELECT SUM(MarketValue) AS TotalValue
-        FROM Holding
-    )
-    SELECT h.Account,
-           h.Symbol AS symbol,
-           h.Security,
-           h.Quantity,
-           h.Price,
-           h.MarketValue,
-           CAST(CASE WHEN t.TotalValue = 0 THEN NULL
-                     ELSE 100 * h.MarketValue / t.TotalValue END AS float) AS HoldingPercentage
-    FROM Holding h
-    CROSS JOIN Total t
-    ORDER BY h.Symbol;
+    EXEC dbo.GetAccountSecurityDetails @PortfolioId = @PortfolioId, @AccountId = @AccountId;
 END

@@ -1,7 +1,8 @@
 -- usp_SelectManualTranBufferAll
 -- Returns every ManualTranBuffer row, columns with spaces aliased to the model's property names,
--- newest import first.
+-- newest import first; with @Id (usp_SelectManualTranBuffer calls it so) only that row.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectManualTranBufferAll
+    @Id INT = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -38,5 +39,6 @@ BEGIN
         m.FileHash,
         m.ImportDate
     FROM dbo.ManualTranBuffer AS m
+    WHERE @Id IS NULL OR m.Id = @Id
     ORDER BY m.ImportDate DESC, m.Id DESC;
 END
