@@ -59,7 +59,11 @@ namespace portBE.Controllers
             try
             {
                 await _repository.AddAsync(entity);
-                return CreatedAtAction(nameof(GetById), new { id = KeyOf(entity) }, entity);
+                var key = KeyOf(entity);
+                // A key of several columns has no GetById route to link to
+                return key == null
+                    ? StatusCode(StatusCodes.Status201Created, entity)
+                    : CreatedAtAction(nameof(GetById), new { id = key }, entity);
             }
             catch (Exception ex)
             {

@@ -297,6 +297,9 @@ namespace portBE.Controllers
                     new SqlParameter("@NetPayAccount3Amount", request.NetPayAccount3Amount ?? (object)DBNull.Value)
                 };
 
+                // Delete the FinTran entries of the stored (old) pay date
+                await DeleteRelatedFinTranEntries(id);
+
                 await _context.Database.ExecuteSqlRawAsync(
                     "EXEC usp_UpdatePayTran @Id, @PayMasterId, @PayDate, @Year, @GrossAmount, @NetAmount, @Retirement401KAmount, @Description, @NetPayAccount1Amount, @NetPayAccount2Amount, @NetPayAccount3Amount",
                     parameters);
@@ -325,7 +328,6 @@ namespace portBE.Controllers
                 }
 
                 // Update FinTran entries
-                await DeleteRelatedFinTranEntries(id);
                 await CreateFinTranEntries(id, request);
 
                 await transaction.CommitAsync();
@@ -536,7 +538,8 @@ namespace portBE.Controllers
 
         private async Task DeleteRelatedFinTranEntries(int payTranId)
         {
-            var payTran = await _context.PayTrans.FindAsync(payTranId);
+            // Untracked, so that CreateFinTranEntries reads the updated row rather than this one
+            var payTran = await _context.PayTrans.AsNoTracking().FirstOrDefaultAsync(pt => pt.Id == payTranId);
             if (payTran != null)
             {
                 // Delete FinTran entries created by this PayTran (by description and date only)

@@ -36,6 +36,19 @@ public class CrudTests
         RoundTrip("/api/AssetType", new { description = "Equity" },
             id => new { id, description = "Fixed Income" }, "description", "Fixed Income");
 
+    // A two-column key has no GetById link: 201 with the saved row
+    [Fact]
+    public async Task CreateWithCompositeKey()
+    {
+        using var factory = new SqliteFactory();
+        await factory.WithContext<ApplicationDbContext>(_ => Task.CompletedTask);
+        var client = factory.CreateClient();
+
+        var post = await client.PostAsJsonAsync("/api/PositionBuffer", new { accountNumber = "Z123", symbol = "SCHD", quantity = 100, averageCost = 70 });
+        Assert.Equal(HttpStatusCode.Created, post.StatusCode);
+        Assert.Contains("\"symbol\":\"SCHD\"", await client.GetStringAsync("/api/PositionBuffer"));
+    }
+
     [Fact]
     public Task SecurityCrud() =>
         RoundTrip("/api/Security", new { symbol = "VTI", description = "Total Market" },

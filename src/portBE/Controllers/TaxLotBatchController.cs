@@ -484,18 +484,23 @@ namespace portBE.Controllers
                     
                     -- Opening tax lot stats
                     SELECT 
-                        @TotalOpeningTaxLots = COUNT(*),
-                        @OpeningLotsConverted = SUM(CASE 
-                            WHEN EXISTS (
+                        @TotalOpeningTaxLots = COUNT(*)
+                    FROM OpeningTaxLot otl
+                    WHERE (@AccountId IS NULL OR otl.AccountId = @AccountId)
+                      AND (@SecurityId IS NULL OR otl.SecurityId = @SecurityId);
+
+                    SELECT 
+                        @OpeningLotsConverted = COUNT(*)
+                    FROM OpeningTaxLot otl
+                    WHERE (@AccountId IS NULL OR otl.AccountId = @AccountId)
+                      AND (@SecurityId IS NULL OR otl.SecurityId = @SecurityId)
+                      AND EXISTS (
                                 SELECT 1 FROM TaxLot tl 
                                 WHERE tl.AccountId = otl.AccountId 
                                   AND tl.SecurityId = otl.SecurityId 
                                   AND tl.AcquisitionMethod = 'Opening Balance'
                                   AND ABS(tl.Quantity - otl.OpeningQuantity) < 0.001
-                            ) THEN 1 ELSE 0 END)
-                    FROM OpeningTaxLot otl
-                    WHERE (@AccountId IS NULL OR otl.AccountId = @AccountId)
-                      AND (@SecurityId IS NULL OR otl.SecurityId = @SecurityId);
+                            );
                     
                     -- Return results
                     SELECT 
