@@ -1,8 +1,8 @@
 -- GetAccountSecurityDetails: every position held in the accounts of the portfolio, with its price, market value
 -- and share (percent, float) of the portfolio total; or, with @AccountId (GetAccountSecurityDetailsForAccount calls it
 -- so), of that one account of the portfolio and its share of the account total.
--- Price = latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
+-- Price = Security.Price, the current quote (the latest Price.ClosePrice up to today
+-- when Security.Price is NULL; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetAccountSecurityDetails
     @PortfolioId int,
     @AccountId int = NULL
@@ -32,7 +32,7 @@ BEGIN
         CROSS APPLY (
             -- The account's cash security counts at 1 per unit
             SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+                        ELSE COALESCE(s.Price, lp.ClosePrice, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
           AND (@AccountId IS NULL OR a.Id = @AccountId)

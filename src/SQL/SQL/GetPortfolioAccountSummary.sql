@@ -1,7 +1,7 @@
 -- GetPortfolioAccountSummary: current value of every account of the portfolio that holds positions,
 -- with its share of the portfolio total.
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
+-- Value = Position.Quantity x Security.Price, the current quote (the latest Price.ClosePrice up to today
+-- when Security.Price is NULL; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioAccountSummary
     @PortfolioId int
 AS
@@ -26,7 +26,7 @@ BEGIN
         CROSS APPLY (
             -- The account's cash security counts at 1 per unit
             SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+                        ELSE COALESCE(s.Price, lp.ClosePrice, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0

@@ -2,8 +2,8 @@
 -- A security's value is split over its asset sub types (AssetSubTypeId1..3 by AssetSubType1..3Percent, a sub type
 -- counting for its own AssetSubType.AssetTypeId); the share not given to a sub type stays with the security's asset
 -- type (SubTypeDescription NULL). Securities without an asset type show as 'Unassigned'.
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
+-- Value = Position.Quantity x Security.Price, the current quote (the latest Price.ClosePrice up to today
+-- when Security.Price is NULL; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioAllocation
     @PortfolioId int
 AS
@@ -28,7 +28,7 @@ BEGIN
         CROSS APPLY (
             -- The account's cash security counts at 1 per unit
             SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+                        ELSE COALESCE(s.Price, lp.ClosePrice, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0

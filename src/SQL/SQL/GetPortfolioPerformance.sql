@@ -2,8 +2,8 @@
 -- cost (Position.Quantity x AverageCost), gain/loss and gain/loss percent of cost.
 -- Value and cost of a security are split over its asset sub types as in GetPortfolioAllocation (the share not
 -- given to a sub type stays with the asset type, SubTypeDescription NULL; no asset type shows as 'Unassigned').
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1, its cost too, so cash has no gain).
+-- Value = Position.Quantity x Security.Price, the current quote (the latest Price.ClosePrice up to today
+-- when Security.Price is NULL; the account's cash security, Account.SecurityIdCash, at 1, its cost too, so cash has no gain).
 CREATE OR ALTER PROCEDURE dbo.GetPortfolioPerformance
     @PortfolioId int
 AS
@@ -30,7 +30,7 @@ BEGIN
         CROSS APPLY (
             -- The account's cash security counts at 1 per unit
             SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+                        ELSE COALESCE(s.Price, lp.ClosePrice, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0

@@ -3,8 +3,8 @@
 -- A security's value is split over its sectors by SectorAllocation.Percentage; the share without a sector shows
 -- as 'Unassigned' (SectorId NULL, TargetPercent 0). Held sectors the model does not target have TargetPercent 0;
 -- targeted sectors the portfolio does not hold have CurrentValue 0. No rows when the portfolio holds no positions.
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
+-- Value = Position.Quantity x Security.Price, the current quote (the latest Price.ClosePrice up to today
+-- when Security.Price is NULL; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetSectorRebalValues
     @PortfolioId int,
     @SectorModelId int
@@ -30,7 +30,7 @@ BEGIN
         CROSS APPLY (
             -- The account's cash security counts at 1 per unit
             SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+                        ELSE COALESCE(s.Price, lp.ClosePrice, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
           AND p.Quantity <> 0

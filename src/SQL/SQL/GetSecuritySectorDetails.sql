@@ -1,8 +1,8 @@
 -- GetSecuritySectorDetails: current market value of every held security per sector, over all accounts of the
 -- portfolio (@AccountId NULL) or one account of it. A security's value is split over its sectors by
 -- SectorAllocation.Percentage; the share without a sector is left out.
--- Value = Position.Quantity x latest Price.ClosePrice up to today (Security.Price when the security has
--- no Price row; the account's cash security, Account.SecurityIdCash, at 1).
+-- Value = Position.Quantity x Security.Price, the current quote (the latest Price.ClosePrice up to today
+-- when Security.Price is NULL; the account's cash security, Account.SecurityIdCash, at 1).
 CREATE OR ALTER PROCEDURE dbo.GetSecuritySectorDetails
     @PortfolioId int,
     @AccountId int = NULL
@@ -28,7 +28,7 @@ BEGIN
         CROSS APPLY (
             -- The account's cash security counts at 1 per unit
             SELECT CASE WHEN p.SecurityId = a.SecurityIdCash THEN 1
-                        ELSE COALESCE(lp.ClosePrice, s.Price, 0) END AS UnitPrice
+                        ELSE COALESCE(s.Price, lp.ClosePrice, 0) END AS UnitPrice
         ) px
         WHERE a.PortfolioId = @PortfolioId
           AND (@AccountId IS NULL OR a.Id = @AccountId)

@@ -2,8 +2,9 @@
 -- Return since acquisition of all accounts of a portfolio, or of the one account @AccountId of it when given (optional,
 -- default NULL: usp_SelectOverallReturnAnalysis calls it so), one row per security ever traded, as of @AsOfDate:
 --   AcquisitionDate    = first tax lot's TradeDate (else the first SecurityTran of the security)
---   CurrentQuantity    = shares held at @AsOfDate (SecurityTran quantities signed by TranType.AddOrSubtract;
---                        option rows and cash dividends (DV) move no shares)
+--   CurrentQuantity    = shares of the tax lots still held (TaxLot.Quantity traded up to @AsOfDate less the
+--                        TaxLotDisposition.Quantity of those lots disposed up to @AsOfDate): the shares whose cost
+--                        CurrentCostBasis is
 --   CurrentCostBasis   = cost of the tax lots still held (TaxLot.Amount less the cost of dispositions up to @AsOfDate)
 --   CurrentMarketValue = CurrentQuantity x latest ClosePrice on or before @AsOfDate
 --   TotalReturn        = UnrealizedGain + TotalDividends (all DividendTran months up to @AsOfDate)
@@ -28,8 +29,7 @@ BEGIN
     WITH Holding AS (
         SELECT
             st.SecurityId,
-            MIN(st.TranDate) AS FirstTranDate,
-            SUM(CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.Quantity) ELSE ABS(st.Quantity) END) AS CurrentQuantity
+            MIN(st.TranDate) AS FirstTranDate
         FROM dbo.SecurityTran st
         JOIN @Accounts a ON a.AccountId = st.AccountId
         JOIN dbo.TranType tt ON tt.Id = st.TranTypeId
@@ -45,10 +45,11 @@ BEGIN
             tl.SecurityId,
             MIN(tl.TradeDate) AS FirstLotDate,
             SUM(tl.Amount) AS TotalInvested,
-            SUM(tl.Amount - ISNULL(sold.CostBasis, 0)) AS CurrentCostBasis
+            SUM(tl.Amount - ISNULL(sold.CostBasis, 0)) AS CurrentCostBasis,
+            SUM(tl.Quantity - ISNULL(sold.Quantity, 0)) AS CurrentQuantity
         FROM dbo.TaxLot tl
         JOIN @Accounts a ON a.AccountId = tl.AccountId
-        OUTER APPLY (SELECT SUM(tld.CostBasis) AS CostBasis
+        OUTER APPLY (SELECT SUM(tld.CostBasis) AS CostBasis, SUM(tld.Quantity) AS Quantity
                      FROM dbo.TaxLotDisposition tld
                      WHERE tld.TaxLotId = tl.Id AND tld.DispositionDate < @EndDate) sold
         WHERE tl.TradeDate < @EndDate
@@ -101,9 +102,9 @@ BEGIN
             ISNULL(s.Symbol, N'') AS Symbol,
             ISNULL(s.Description, N'') AS SecurityDescription,
             COALESCE(l.FirstLotDate, h.FirstTranDate, o.FirstTranDate) AS AcquisitionDate,
-            CAST(ISNULL(h.CurrentQuantity, 0) AS decimal(18,4)) AS CurrentQuantity,
+            CAST(ISNULL(l.CurrentQuantity, 0) AS decimal(18,4)) AS CurrentQuantity,
             CAST(ISNULL(l.CurrentCostBasis, 0) AS decimal(18,2)) AS CurrentCostBasis,
-            CAST(ISNULL(h.CurrentQuantity, 0) * ISNULL(cp.ClosePrice, 0) AS decimal(18,2)) AS CurrentMarketValue,
+            CAST(ISNULL(l.CurrentQuantity, 0) * ISNULL(cp.ClosePrice, 0) AS decimal(18,2)) AS CurrentMarketValue,
             CAST(ISNULL(l.TotalInvested, 0) AS decimal(18,2)) AS TotalInvested,
             CAST(ISNULL(d.TotalDividends, 0) AS decimal(18,2)) AS TotalDividends,
             CAST(ISNULL(g.TotalRealizedGains, 0) AS decimal(18,2)) AS TotalRealizedGains,

@@ -11,7 +11,9 @@
 --                   already part of MVChange - NetCashFlows and is not added twice.
 --   TWRPercent    = TotalReturn / (BeginningMV + cash flows weighted by the part of the period they were invested) x 100
 --                   (Modified Dietz), 0 when that base is not positive.
--- Shares: SecurityTran quantities signed by TranType.AddOrSubtract; option rows and cash dividends (DV) move no shares.
+-- Shares: from the tax lots, as BeginningCost is: TaxLot.Quantity traded before 1 January (BeginningMV) or on or
+-- before @AsOfDate (EndingMV) less the TaxLotDisposition.Quantity of those lots disposed by then.
+-- Cash flows: SecurityTran rows signed by TranType.AddOrSubtract; option rows and cash dividends (DV) are not among them.
 -- Dividends: DividendTran months of the year up to @AsOfDate's month. Options: premiums received minus premiums paid.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectTimeWeightedReturnAllAccounts
     @PortfolioId int,
@@ -33,7 +35,6 @@ BEGIN
         SELECT
             st.SecurityId,
             st.TranDate,
-            CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.Quantity) ELSE ABS(st.Quantity) END AS SignedQuantity,
             CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.MarketValue) ELSE ABS(st.MarketValue) END AS CashFlow
         FROM dbo.SecurityTran st
         JOIN @Accounts a ON a.AccountId = st.AccountId
@@ -47,8 +48,6 @@ BEGIN
     Holding AS (
         SELECT
             SecurityId,
-            SUM(CASE WHEN TranDate < @PeriodStart THEN SignedQuantity ELSE 0 END) AS OpeningQuantity,
-            SUM(SignedQuantity) AS EndingQuantity,
             SUM(CASE WHEN TranDate >= @PeriodStart THEN CashFlow ELSE 0 END) AS NetCashFlows,
             SUM(CASE WHEN TranDate >= @PeriodStart
                      THEN CashFlow * DATEDIFF(day, TranDate, @PeriodEnd) / @PeriodDays
@@ -56,16 +55,20 @@ BEGIN
         FROM ShareTran
         GROUP BY SecurityId
     ),
-    OpeningCost AS (
+    Lot AS (
         SELECT
             tl.SecurityId,
-            SUM(tl.Amount - ISNULL(sold.CostBasis, 0)) AS BeginningCost
+            SUM(CASE WHEN tl.TradeDate < @PeriodStart THEN tl.Quantity - ISNULL(sold.OpeningQuantity, 0) ELSE 0 END) AS OpeningQuantity,
+            SUM(tl.Quantity - ISNULL(sold.EndingQuantity, 0)) AS EndingQuantity,
+            SUM(CASE WHEN tl.TradeDate < @PeriodStart THEN tl.Amount - ISNULL(sold.OpeningCost, 0) ELSE 0 END) AS BeginningCost
         FROM dbo.TaxLot tl
         JOIN @Accounts a ON a.AccountId = tl.AccountId
-        OUTER APPLY (SELECT SUM(tld.CostBasis) AS CostBasis
+        OUTER APPLY (SELECT SUM(CASE WHEN tld.DispositionDate < @PeriodStart THEN tld.Quantity ELSE 0 END) AS OpeningQuantity,
+                            SUM(CASE WHEN tld.DispositionDate < @PeriodStart THEN tld.CostBasis ELSE 0 END) AS OpeningCost,
+                            SUM(tld.Quantity) AS EndingQuantity
                      FROM dbo.TaxLotDisposition tld
-                     WHERE tld.TaxLotId = tl.Id AND tld.DispositionDate < @PeriodStart) sold
-        WHERE tl.TradeDate < @PeriodStart
+                     WHERE tld.TaxLotId = tl.Id AND tld.DispositionDate < @PeriodEnd) sold
+        WHERE tl.TradeDate < @PeriodEnd
         GROUP BY tl.SecurityId
     ),
     Dividend AS (
@@ -105,7 +108,9 @@ BEGIN
         GROUP BY tl.SecurityId
     ),
     SecurityList AS (
-        SELECT SecurityId FROM Holding WHERE OpeningQuantity <> 0 OR EndingQuantity <> 0 OR NetCashFlows <> 0
+        SELECT SecurityId FROM Holding WHERE NetCashFlows <> 0
+        UNION
+        SELECT SecurityId FROM Lot WHERE OpeningQuantity <> 0 OR EndingQuantity <> 0
         UNION
         SELECT SecurityId FROM Dividend WHERE TotalDividends <> 0
         UNION
@@ -117,11 +122,11 @@ BEGIN
         SELECT
             ISNULL(s.Symbol, N'') AS Symbol,
             ISNULL(s.Description, N'') AS SecurityDescription,
-            CAST(ISNULL(h.OpeningQuantity, 0) AS decimal(18,4)) AS OpeningQuantity,
-            CAST(ISNULL(h.EndingQuantity, 0) AS decimal(18,4)) AS EndingQuantity,
-            CAST(ISNULL(c.BeginningCost, 0) AS decimal(18,2)) AS BeginningCost,
-            CAST(ISNULL(h.OpeningQuantity, 0) * ISNULL(bp.ClosePrice, 0) AS decimal(18,2)) AS BeginningMV,
-            CAST(ISNULL(h.EndingQuantity, 0) * ISNULL(ep.ClosePrice, 0) AS decimal(18,2)) AS EndingMV,
+            CAST(ISNULL(l.OpeningQuantity, 0) AS decimal(18,4)) AS OpeningQuantity,
+            CAST(ISNULL(l.EndingQuantity, 0) AS decimal(18,4)) AS EndingQuantity,
+            CAST(ISNULL(l.BeginningCost, 0) AS decimal(18,2)) AS BeginningCost,
+            CAST(ISNULL(l.OpeningQuantity, 0) * ISNULL(bp.ClosePrice, 0) AS decimal(18,2)) AS BeginningMV,
+            CAST(ISNULL(l.EndingQuantity, 0) * ISNULL(ep.ClosePrice, 0) AS decimal(18,2)) AS EndingMV,
             CAST(ISNULL(d.TotalDividends, 0) AS decimal(18,2)) AS TotalDividends,
             CAST(ISNULL(o.NetOptionsAmount, 0) AS decimal(18,2)) AS NetOptionsAmount,
             CAST(ISNULL(g.NetCapitalGains, 0) AS decimal(18,2)) AS NetCapitalGains,
@@ -130,7 +135,7 @@ BEGIN
         FROM SecurityList sl
         JOIN dbo.Security s ON s.Id = sl.SecurityId
         LEFT JOIN Holding h ON h.SecurityId = sl.SecurityId
-        LEFT JOIN OpeningCost c ON c.SecurityId = sl.SecurityId
+        LEFT JOIN Lot l ON l.SecurityId = sl.SecurityId
         LEFT JOIN Dividend d ON d.SecurityId = sl.SecurityId
         LEFT JOIN OptionAmount o ON o.SecurityId = sl.SecurityId
         LEFT JOIN Gain g ON g.SecurityId = sl.SecurityId

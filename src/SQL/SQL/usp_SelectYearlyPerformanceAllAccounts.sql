@@ -1,12 +1,15 @@
 -- usp_SelectYearlyPerformanceAllAccounts
 -- Yearly performance of all accounts of a portfolio, or of the one account @AccountId of it when given (optional,
 -- default NULL: usp_SelectYearlyPerformance calls it so), one row per security, for the calendar year @Year:
---   YearOpeningMV  = shares held before 1 January x latest ClosePrice before 1 January (YearBeginPrice)
---   YearClosingMV  = shares held at 31 December (Quantity) x latest ClosePrice on or before 31 December (YearEndPrice)
---   YearlyEarning  = MVChange + TotalDividends (DividendTran, the 12 months of the year)
---                  + NetOptionsAmount (option SecurityTran: premiums received minus premiums paid)
---                  + NetCapitalGains (TaxLotDisposition.GainLoss disposed in the year).
--- Shares: SecurityTran quantities signed by TranType.AddOrSubtract; option rows and cash dividends (DV) move no shares.
+--   Quantity       = shares held at 31 December
+--   YearOpeningMV  = Quantity x latest ClosePrice before 1 January (YearBeginPrice)
+--   YearClosingMV  = Quantity x latest ClosePrice on or before 31 December (YearEndPrice)
+--   YearlyEarning  = MVChange (the price change of the shares held) + TotalDividends (DividendTran, the 12 months
+--                    of the year) + NetOptionsAmount (option SecurityTran: premiums received minus premiums paid)
+--                  + NetCapitalGains (TaxLotDisposition.GainLoss disposed in the year: shares sold in the year count here
+--                    alone). Money put in or taken out in the year is not earning.
+-- Shares: from the tax lots, as their cost is: TaxLot.Quantity traded on or before 31 December less the
+-- TaxLotDisposition.Quantity of those lots disposed on or before 31 December.
 CREATE OR ALTER PROCEDURE dbo.usp_SelectYearlyPerformanceAllAccounts
     @PortfolioId int,
     @Year int,
@@ -24,20 +27,15 @@ BEGIN
 
     WITH Holding AS (
         SELECT
-            st.SecurityId,
-            SUM(CASE WHEN st.TranDate < @YearStart
-                     THEN CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.Quantity) ELSE ABS(st.Quantity) END
-                     ELSE 0 END) AS OpeningQuantity,
-            SUM(CASE WHEN tt.AddOrSubtract = N'subtract' THEN -ABS(st.Quantity) ELSE ABS(st.Quantity) END) AS ClosingQuantity
-        FROM dbo.SecurityTran st
-        JOIN @Accounts a ON a.AccountId = st.AccountId
-        JOIN dbo.TranType tt ON tt.Id = st.TranTypeId
-        WHERE st.TranDate < @NextYearStart
-          AND st.IsOption = 0
-          AND ISNULL(tt.isOption, 0) = 0
-          AND ISNULL(tt.forSecurity, 1) = 1
-          AND ISNULL(tt.Mnemonic, '') <> 'DV'
-        GROUP BY st.SecurityId
+            tl.SecurityId,
+            SUM(tl.Quantity - ISNULL(sold.Quantity, 0)) AS ClosingQuantity
+        FROM dbo.TaxLot tl
+        JOIN @Accounts a ON a.AccountId = tl.AccountId
+        OUTER APPLY (SELECT SUM(tld.Quantity) AS Quantity
+                     FROM dbo.TaxLotDisposition tld
+                     WHERE tld.TaxLotId = tl.Id AND tld.DispositionDate < @NextYearStart) sold
+        WHERE tl.TradeDate < @NextYearStart
+        GROUP BY tl.SecurityId
     ),
     Dividend AS (
         SELECT
@@ -73,7 +71,7 @@ BEGIN
         GROUP BY tl.SecurityId
     ),
     SecurityList AS (
-        SELECT SecurityId FROM Holding WHERE OpeningQuantity <> 0 OR ClosingQuantity <> 0
+        SELECT SecurityId FROM Holding WHERE ClosingQuantity <> 0
         UNION
         SELECT SecurityId FROM Dividend WHERE TotalDividends <> 0
         UNION
@@ -88,7 +86,7 @@ BEGIN
             CAST(ISNULL(h.ClosingQuantity, 0) AS decimal(18,4)) AS Quantity,
             CAST(ISNULL(bp.ClosePrice, 0) AS decimal(18,5)) AS YearBeginPrice,
             CAST(ISNULL(ep.ClosePrice, 0) AS decimal(18,5)) AS YearEndPrice,
-            CAST(ISNULL(h.OpeningQuantity, 0) * ISNULL(bp.ClosePrice, 0) AS decimal(18,2)) AS YearOpeningMV,
+            CAST(ISNULL(h.ClosingQuantity, 0) * ISNULL(bp.ClosePrice, 0) AS decimal(18,2)) AS YearOpeningMV,
             CAST(ISNULL(h.ClosingQuantity, 0) * ISNULL(ep.ClosePrice, 0) AS decimal(18,2)) AS YearClosingMV,
             CAST(ISNULL(d.TotalDividends, 0) AS decimal(18,2)) AS TotalDividends,
             CAST(ISNULL(o.NetOptionsAmount, 0) AS decimal(18,2)) AS NetOptionsAmount,
