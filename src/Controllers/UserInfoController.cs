@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.Authorization;
 
 namespace portBE.Controllers
 {
+    // Every user's passwords and tokens: signed-in callers only
+    [Authorize]
     public class UserInfoController : BaseController<UserInfo>
     {
         public UserInfoController(ApplicationDbContext context, ILogger<UserInfoController> logger)

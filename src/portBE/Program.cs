@@ -142,6 +142,9 @@ internal class Program
         builder.Services.AddScoped<SimplefinService>();
         builder.Services.AddSingleton<SchedulerService>();
         builder.Services.AddAuthorization();
+        // Login signs the user in with a cookie; user data and bank transactions answer only that user
+        builder.Services.AddAuthentication(Microsoft.AspNetCore.Authentication.Cookies.CookieAuthenticationDefaults.AuthenticationScheme)
+            .AddCookie(options => options.Events.OnRedirectToLogin = context => { context.Response.StatusCode = 401; return Task.CompletedTask; });
 
         builder.Services.AddScoped<AuthService>();
 
@@ -209,6 +212,7 @@ internal class Program
         app.UseCors("AllowSpecificOrigin");
 
         app.UseRouting();
+        app.UseAuthentication();
         app.UseAuthorization();
 
         app.MapControllers();

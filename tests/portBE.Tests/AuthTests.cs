@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using portBE.Data;
 using portBE.Models;
@@ -33,15 +34,47 @@ public class AuthTests
         });
         var client = factory.CreateClient();
 
-        var unknown = await client.PostAsJsonAsync("/api/Auth/setClientUser", new { clientId = "tab-1", userInfoId = userId + 1 });
+        var notSignedIn = await client.PostAsJsonAsync("/api/Auth/setClientUser", new { clientId = "tab-1", userInfoId = userId });
+        Assert.Equal(HttpStatusCode.Unauthorized, notSignedIn.StatusCode);
+        var unknown = await factory.CreateClientSignedInAs(userId + 1).PostAsJsonAsync("/api/Auth/setClientUser", new { clientId = "tab-1", userInfoId = userId + 1 });
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
-        var known = await client.PostAsJsonAsync("/api/Auth/setClientUser", new { clientId = "tab-1", userInfoId = userId });
+        var known = await factory.CreateClientSignedInAs(userId).PostAsJsonAsync("/api/Auth/setClientUser", new { clientId = "tab-1", userInfoId = userId });
         Assert.Equal(HttpStatusCode.OK, known.StatusCode);
 
         var withHeader = new HttpRequestMessage(HttpMethod.Get, "/api/AssetType");
         withHeader.Headers.Add("X-Client-Id", "tab-1");
         Assert.Contains("FromClientDb", await (await client.SendAsync(withHeader)).Content.ReadAsStringAsync());
         Assert.DoesNotContain("FromClientDb", await client.GetStringAsync("/api/AssetType"));
+    }
+
+    [Fact]
+    public async Task UserInfoAnswersOnlyTheSignedInUser()
+    {
+        using var factory = new SqliteFactory();
+        int ann = 0, bob = 0;
+        await factory.WithContext<AuthDbContext>(async auth =>
+        {
+            var first = new AuthUserInfo { Description = "ann", PasswordHash = new byte[32], PasswordSalt = new byte[32], SimplefinToken = "setup-1", SimplefinAccessToken = "access-1" };
+            var second = new AuthUserInfo { Description = "bob", PasswordHash = new byte[32], PasswordSalt = new byte[32], DBConnection = "Data Source=bob.db" };
+            auth.UserInfos.AddRange(first, second);
+            await auth.SaveChangesAsync();
+            (ann, bob) = (first.Id, second.Id);
+        });
+        var anonymous = factory.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/Auth/userinfo")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"/api/Auth/userinfo/{bob}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PutAsJsonAsync($"/api/Auth/userinfo/{bob}", new { id = bob, description = "bob", active = false })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/UserInfo")).StatusCode);
+
+        var client = factory.CreateClientSignedInAs(ann);
+        var list = await client.GetFromJsonAsync<JsonElement[]>("/api/Auth/userinfo");
+        Assert.Equal(new[] { "ann" }, list.Select(u => u.GetProperty("description").GetString()));
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/Auth/userinfo/{ann}", new { id = ann, description = "ann", simplefinToken = "setup-2", active = true })).StatusCode);
+        var own = await client.GetFromJsonAsync<JsonElement>($"/api/Auth/userinfo/{ann}");
+        Assert.Equal("setup-2", own.GetProperty("simplefinToken").GetString());
+        Assert.False(own.TryGetProperty("simplefinAccessToken", out _));
+        // A new setup token is exchanged afresh at the next sync
+        await factory.WithContext<AuthDbContext>(async auth => Assert.Null((await auth.UserInfos.FindAsync(ann)).SimplefinAccessToken));
     }
 
     [Fact]

@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using portBE.Data;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using portBE.Models;
 using Xunit;
 
@@ -63,7 +66,7 @@ public class DividendInflationAccTransTests
     public async Task BankTransactionsAccountsAndSummaryOfAUser()
     {
         using var factory = new SqliteFactory();
-        int userId = 0;
+        int userId = 0, otherId = 0;
         await factory.WithContext<ApplicationDbContext>(async db =>
         {
             var user = new UserInfo { Description = "ann", Active = true };
@@ -74,9 +77,10 @@ public class DividendInflationAccTransTests
                 new() { UserInfoId = u.Id, AccountNumber = number, AccountName = $"Bank {number}", PostedDate = new DateTime(2024, 5, day), Amount = amount, Description = "card", ImportedAt = DateTime.UtcNow };
             db.AccTrans.AddRange(Tran(user, "111", 1, -20), Tran(user, "111", 10, -30), Tran(user, "222", 20, 500), Tran(other, "333", 10, 5));
             await db.SaveChangesAsync();
-            userId = user.Id;
+            (userId, otherId) = (user.Id, other.Id);
         });
-        var client = factory.CreateClient();
+        var client = factory.CreateClientSignedInAs(userId);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync($"/api/AccTrans/transactions/{otherId}")).StatusCode);
 
         var transactions = await client.GetFromJsonAsync<JsonElement[]>($"/api/AccTrans/transactions/{userId}?fromDate=2024-05-05&toDate=2024-05-31");
         Assert.Equal(new[] { 500m, -30m }, transactions.Select(t => t.GetProperty("amount").GetDecimal()));
@@ -89,5 +93,54 @@ public class DividendInflationAccTransTests
         Assert.Equal(2, first.GetProperty("totalTransactions").GetInt32());
         Assert.Equal(-50m, first.GetProperty("totalAmount").GetDecimal());
         Assert.Equal("2024-05-10T00:00:00", first.GetProperty("lastTransaction").GetString());
+    }
+
+    [Fact]
+    public async Task SyncExchangesTheSetupTokenOnceAndImportsEachTransactionOnce()
+    {
+        var bridge = new SimplefinBridge();
+        using var sqlite = new SqliteFactory();
+        using var factory = sqlite.WithWebHostBuilder(b => b.ConfigureServices(services =>
+            services.AddHttpClient(Options.DefaultName).ConfigurePrimaryHttpMessageHandler(() => bridge)));
+        int userId = 0;
+        await sqlite.WithContext<ApplicationDbContext>(async db =>
+        {
+            var user = new UserInfo { Description = "ann", Active = true, SimplefinToken = "setup-1" };
+            db.UserInfos.Add(user);
+            await db.SaveChangesAsync();
+            userId = user.Id;
+        });
+        var client = factory.CreateClientSignedInAs(userId);
+
+        var first = await client.PostAsync($"/api/AccTrans/sync/{userId}", null);
+        Assert.Equal("Successfully synced 3 transactions", await first.Content.ReadAsStringAsync());
+        var second = await client.PostAsync($"/api/AccTrans/sync/{userId}", null);
+        Assert.Equal("Successfully synced 0 transactions", await second.Content.ReadAsStringAsync());
+        Assert.Equal(1, bridge.Exchanges);
+
+        var summary = (await client.GetFromJsonAsync<JsonElement[]>($"/api/AccTrans/summary/{userId}")).Single();
+        Assert.Equal(3, summary.GetProperty("totalTransactions").GetInt32());
+        Assert.Equal(991m, summary.GetProperty("totalAmount").GetDecimal());
+    }
+
+    // SimpleFIN's bridge as the sync uses it: a setup token is exchanged once for an access token, which lists the accounts
+    private class SimplefinBridge : HttpMessageHandler
+    {
+        public int Exchanges;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var auth = request.Headers.Authorization;
+            var ok = request.RequestUri.AbsolutePath == "/access"
+                ? ++Exchanges == 1 && auth.Parameter == Convert.ToBase64String(Encoding.ASCII.GetBytes("setup-1:"))
+                : auth.Scheme == "Bearer" && auth.Parameter == "access-1";
+            var body = request.RequestUri.AbsolutePath == "/access"
+                ? "{\"access_token\":\"access-1\"}"
+                : "[{\"id\":\"111\",\"name\":\"Checking\",\"transactions\":[" +
+                  "{\"posted\":\"2024-05-01T00:00:00\",\"amount\":-4.50,\"description\":\"coffee\"}," +
+                  "{\"posted\":\"2024-05-01T00:00:00\",\"amount\":-4.50,\"description\":\"coffee\"}," +
+                  "{\"posted\":\"2024-05-02T00:00:00\",\"amount\":1000,\"description\":\"salary\"}]}]";
+            return Task.FromResult(new HttpResponseMessage(ok ? HttpStatusCode.OK : HttpStatusCode.Forbidden) { Content = new StringContent(body) });
+        }
     }
 }

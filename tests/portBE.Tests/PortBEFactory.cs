@@ -1,3 +1,6 @@
+using System.Security.Claims;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
@@ -5,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
 using portBE.Data;
 
 namespace portBE.Tests;
@@ -64,5 +68,18 @@ internal class SqliteFactory : PortBEFactory
         base.Dispose(disposing);
         _appConnection.Dispose();
         _authConnection.Dispose();
+    }
+}
+
+internal static class SignIn
+{
+    // A client carrying the cookie that login issues to the user (login itself runs CheckUser on SQL Server)
+    public static HttpClient CreateClientSignedInAs(this WebApplicationFactory<Program> factory, int userId)
+    {
+        var cookie = factory.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get(CookieAuthenticationDefaults.AuthenticationScheme);
+        var user = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, userId.ToString()) }, CookieAuthenticationDefaults.AuthenticationScheme));
+        var client = factory.CreateClient();
+        client.DefaultRequestHeaders.Add("Cookie", $"{cookie.Cookie.Name}={cookie.TicketDataFormat.Protect(new AuthenticationTicket(user, CookieAuthenticationDefaults.AuthenticationScheme))}");
+        return client;
     }
 }

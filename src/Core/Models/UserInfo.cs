@@ -34,6 +34,10 @@ namespace portBE.Models
         [StringLength(500)]
         public string? SimplefinToken { get; set; }
 
+        // What the setup token was exchanged for at the first sync
+        [StringLength(500)]
+        public string? SimplefinAccessToken { get; set; }
+
         [StringLength(500)]
         [Column("TwelveDataAPIKey")]
         public string? TwelveDataAPIKey { get; set; }

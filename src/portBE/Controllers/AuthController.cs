@@ -4,8 +4,11 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Threading.Tasks;
+using System.Security.Claims;
 using System.Security.Cryptography;
 using System.ComponentModel.DataAnnotations;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
@@ -42,6 +45,12 @@ namespace portBE.Controllers
                 {
                     _logger.LogWarning("Invalid model state for setClientUser");
                     return BadRequest(ModelState);
+                }
+
+                // Only the signed-in user may bind a client to their own database
+                if (User.FindFirstValue(ClaimTypes.NameIdentifier) != model.UserInfoId.ToString())
+                {
+                    return Unauthorized();
                 }
 
                 var userInfo = await _context.UserInfos.FindAsync(model.UserInfoId);
@@ -182,6 +191,8 @@ namespace portBE.Controllers
                 }
 
                 _logger.LogInformation($"Login successful for user: {model.Description}");
+                await HttpContext.SignInAsync(new ClaimsPrincipal(new ClaimsIdentity(
+                    new[] { new Claim(ClaimTypes.NameIdentifier, userInfoId.ToString()) }, CookieAuthenticationDefaults.AuthenticationScheme)));
                 return Ok(new LoginResponse { IsAuthenticated = true, UserInfoId = userInfoId });
             }
             catch (SqlException sqlEx)
@@ -213,6 +224,11 @@ namespace portBE.Controllers
         {
             try
             {
+                if (User.FindFirstValue(ClaimTypes.NameIdentifier) != id.ToString())
+                {
+                    return Unauthorized();
+                }
+
                 var userInfo = await _context.UserInfos.FindAsync(id);
                 if (userInfo == null)
                 {
@@ -222,6 +238,7 @@ namespace portBE.Controllers
                 // Don't send sensitive data back to client
                 userInfo.PasswordHash = null;
                 userInfo.PasswordSalt = null;
+                userInfo.SimplefinAccessToken = null;
 
                 return Ok(userInfo);
             }
@@ -237,13 +254,20 @@ namespace portBE.Controllers
         {
             try
             {
-                var userInfos = await _context.UserInfos.ToListAsync();
+                // A caller sees only the user they signed in as
+                if (!int.TryParse(User.FindFirstValue(ClaimTypes.NameIdentifier), out var signedInId))
+                {
+                    return Unauthorized();
+                }
+
+                var userInfos = await _context.UserInfos.Where(u => u.Id == signedInId).ToListAsync();
 
                 // Don't send sensitive data back to client
                 foreach (var userInfo in userInfos)
                 {
                     userInfo.PasswordHash = null;
                     userInfo.PasswordSalt = null;
+                    userInfo.SimplefinAccessToken = null;
                 }
 
                 return Ok(userInfos);
@@ -265,6 +289,11 @@ namespace portBE.Controllers
                     return BadRequest("ID mismatch");
                 }
 
+                if (User.FindFirstValue(ClaimTypes.NameIdentifier) != id.ToString())
+                {
+                    return Unauthorized();
+                }
+
                 var userInfo = await _context.UserInfos.FindAsync(id);
                 if (userInfo == null)
                 {
@@ -273,6 +302,11 @@ namespace portBE.Controllers
 
                 userInfo.Description = model.Description;
                 userInfo.eMail = model.EMail;
+                if (userInfo.SimplefinToken != model.SimplefinToken)
+                {
+                    // A new setup token is exchanged afresh at the next sync
+                    userInfo.SimplefinAccessToken = null;
+                }
                 userInfo.SimplefinToken = model.SimplefinToken;
                 userInfo.TwelveDataAPIKey = model.TwelveDataAPIKey;
                 userInfo.Active = model.Active;

@@ -69,7 +69,7 @@ namespace portBE.Services
                 var response = await _httpClient.GetAsync($"{SIMPLEFIN_API_V1}/accounts");
 
                 var responseContent = await response.Content.ReadAsStringAsync();
-                _logger.LogInformation($"Response: Status={response.StatusCode}, Content={responseContent}");
+                _logger.LogInformation($"Response: Status={response.StatusCode}");
 
                 response.EnsureSuccessStatusCode();
 

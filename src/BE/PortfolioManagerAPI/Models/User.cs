@@ -28,6 +28,10 @@ namespace portBE.Models
         [StringLength(500)]
         public string? SimplefinToken { get; set; }
 
+        // What the setup token was exchanged for at the first sync
+        [StringLength(500)]
+        public string? SimplefinAccessToken { get; set; }
+
         [Column("TwelveDataAPIKey")]
         [StringLength(500)]
         public string? TwelveDataAPIKey { get; set; }

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using portBE.Data;
@@ -29,6 +30,11 @@ namespace portBE.Controllers
         {
             try
             {
+                if (User.FindFirstValue(ClaimTypes.NameIdentifier) != userInfoId.ToString())
+                {
+                    return Unauthorized();
+                }
+
                 var userInfo = await _context.UserInfos.FindAsync(userInfoId);
                 if (userInfo == null)
                 {
@@ -40,11 +46,31 @@ namespace portBE.Controllers
                     return BadRequest("SimpleFIN token not found for user");
                 }
 
-                // Exchange setup token for permanent URL
-                var accessUrl = await _simplefinService.ExchangeSetupToken(userInfo.SimplefinToken);
+                // Exchange the one-time setup token for a permanent URL once, and keep it for later syncs
+                if (string.IsNullOrEmpty(userInfo.SimplefinAccessToken))
+                {
+                    userInfo.SimplefinAccessToken = await _simplefinService.ExchangeSetupToken(userInfo.SimplefinToken);
+                    await _context.SaveChangesAsync();
+                }
+                var accessUrl = userInfo.SimplefinAccessToken;
 
-                // Get transactions
-                var transactions = await _simplefinService.GetTransactions(accessUrl);
+                // Get transactions, less those an earlier sync imported (each stored one stands for one fetched)
+                var imported = (await _context.AccTrans.Where(t => t.UserInfoId == userInfoId)
+                    .Select(t => new { t.AccountNumber, t.PostedDate, t.Amount, t.Description }).ToListAsync())
+                    .GroupBy(t => t).ToDictionary(g => g.Key, g => g.Count());
+                var transactions = new List<AccTrans>();
+                foreach (var fetched in await _simplefinService.GetTransactions(accessUrl))
+                {
+                    var key = new { fetched.AccountNumber, fetched.PostedDate, fetched.Amount, fetched.Description };
+                    if (imported.TryGetValue(key, out var count) && count > 0)
+                    {
+                        imported[key] = count - 1;
+                    }
+                    else
+                    {
+                        transactions.Add(fetched);
+                    }
+                }
 
                 // Set the user ID for each transaction
                 foreach (var transaction in transactions)
@@ -70,6 +96,11 @@ namespace portBE.Controllers
         {
             try
             {
+                if (User.FindFirstValue(ClaimTypes.NameIdentifier) != userInfoId.ToString())
+                {
+                    return Unauthorized();
+                }
+
                 var query = _context.AccTrans.Where(t => t.UserInfoId == userInfoId);
 
                 if (fromDate.HasValue)
@@ -100,6 +131,11 @@ namespace portBE.Controllers
         {
             try
             {
+                if (User.FindFirstValue(ClaimTypes.NameIdentifier) != userInfoId.ToString())
+                {
+                    return Unauthorized();
+                }
+
                 var accounts = await _context.AccTrans
                     .Where(t => t.UserInfoId == userInfoId)
                     .Select(t => new { t.AccountNumber, t.AccountName })
@@ -120,6 +156,11 @@ namespace portBE.Controllers
         {
             try
             {
+                if (User.FindFirstValue(ClaimTypes.NameIdentifier) != userInfoId.ToString())
+                {
+                    return Unauthorized();
+                }
+
                 var summary = await _context.AccTrans
                     .Where(t => t.UserInfoId == userInfoId)
                     .GroupBy(t => new { t.AccountNumber, t.AccountName })
