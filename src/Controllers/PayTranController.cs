@@ -387,6 +387,7 @@ namespace portBE.Controllers
 
             // Create gross pay entry (income)
             await CreateFinTranEntry(
+                payTran.Id,
                 payMaster.PortfolioId,
                 payMaster.GrossPayAccountId,
                 payTran.PayDate,
@@ -417,6 +418,7 @@ namespace portBE.Controllers
                         }
 
                         await CreateFinTranEntry(
+                            payTran.Id,
                             payMaster.PortfolioId,
                             payMaster.GrossPayAccountId,
                             payTran.PayDate,
@@ -438,6 +440,7 @@ namespace portBE.Controllers
                     if (retirement401KFinCatgId.HasValue)
                     {
                         await CreateFinTranEntry(
+                            payTran.Id,
                             payMaster.PortfolioId,
                             payMaster.Retirement401KAccountId.Value,
                             payTran.PayDate,
@@ -475,6 +478,7 @@ namespace portBE.Controllers
             {
                 var account1Amount = netAmount * (payMaster.NetPayAccount1Percentage / 100);
                 await CreateFinTranEntry(
+                    payTran.Id,
                     payMaster.PortfolioId,
                     payMaster.NetPayAccount1Id,
                     payTran.PayDate,
@@ -490,6 +494,7 @@ namespace portBE.Controllers
             {
                 var account2Amount = netAmount * (payMaster.NetPayAccount2Percentage / 100);
                 await CreateFinTranEntry(
+                    payTran.Id,
                     payMaster.PortfolioId,
                     payMaster.NetPayAccount2Id.Value,
                     payTran.PayDate,
@@ -505,6 +510,7 @@ namespace portBE.Controllers
             {
                 var account3Amount = netAmount * (payMaster.NetPayAccount3Percentage / 100);
                 await CreateFinTranEntry(
+                    payTran.Id,
                     payMaster.PortfolioId,
                     payMaster.NetPayAccount3Id.Value,
                     payTran.PayDate,
@@ -516,7 +522,7 @@ namespace portBE.Controllers
             }
         }
 
-        private async Task CreateFinTranEntry(int portfolioId, int accountId, DateTime tranDate, 
+        private async Task CreateFinTranEntry(int payTranId, int portfolioId, int accountId, DateTime tranDate, 
             string description, int finTranTypeId, int finCatgId, decimal amount)
         {
             var parameters = new[]
@@ -528,11 +534,12 @@ namespace portBE.Controllers
                 new SqlParameter("@FinTranTypeId", finTranTypeId),
                 new SqlParameter("@FinCatgId", finCatgId),
                 new SqlParameter("@Amount", amount),
-                new SqlParameter("@Id", SqlDbType.Int) { Direction = ParameterDirection.Output }
+                new SqlParameter("@Id", SqlDbType.Int) { Direction = ParameterDirection.Output },
+                new SqlParameter("@PayTranId", payTranId)
             };
 
             await _context.Database.ExecuteSqlRawAsync(
-                "EXEC usp_InsertFinTran @PortfolioId, @AccountId, @TranDate, @Description, @FinTranTypeId, @FinCatgId, @Amount, @Id OUTPUT",
+                "EXEC usp_InsertFinTran @PortfolioId, @AccountId, @TranDate, @Description, @FinTranTypeId, @FinCatgId, @Amount, @Id OUTPUT, @PayTranId",
                 parameters);
         }
 
@@ -542,15 +549,15 @@ namespace portBE.Controllers
             var payTran = await _context.PayTrans.AsNoTracking().FirstOrDefaultAsync(pt => pt.Id == payTranId);
             if (payTran != null)
             {
-                // Delete FinTran entries created by this PayTran (by description and date only)
+                // Delete FinTran entries created by this PayTran (linked by PayTranId)
                 await _context.Database.ExecuteSqlRawAsync(
                     @"DELETE FROM FinTran 
-                      WHERE TranDate = {0} 
+                      WHERE PayTranId = {0} 
                       AND (Description LIKE '%Gross Pay Income%' 
                            OR Description LIKE '%Payroll Deduction%' 
                            OR Description LIKE '%401K Contribution%' 
                            OR Description LIKE '%Net Pay Deposit%')",
-                    payTran.PayDate.Date);
+                    payTran.Id);
             }
         }
 
@@ -600,7 +607,7 @@ namespace portBE.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine($"Error getting FinCatgId: {ex.Message}");
-                return null;
+                throw;
             }
         }
     }

@@ -54,6 +54,34 @@ public class PayAndFinTranTests
     }
 
     [Fact]
+    public async Task ConvertReportsAnEntryThatFailsAndStillConvertsTheRest()
+    {
+        using var factory = new SqliteFactory();
+        int accountId = 0;
+        await factory.WithContext<ApplicationDbContext>(async db =>
+        {
+            var account = new Account { Description = "Checking", PortfolioId = 1 };
+            var rent = new FinCatg { Description = "Rent", PortfolioId = 1, Active = true, FinTranTypeId = 2 };
+            var fuel = new FinCatg { Description = "Fuel", PortfolioId = 1, Active = true, FinTranTypeId = 2 };
+            db.AddRange(account, rent, fuel);
+            await db.SaveChangesAsync();
+            // The database refuses the rent row, as a failing insert on the server would
+            await db.Database.ExecuteSqlRawAsync("CREATE TRIGGER RefuseRent BEFORE INSERT ON FinTran WHEN NEW.Description LIKE '%Rent%' BEGIN SELECT RAISE(ABORT, 'refused'); END");
+            db.Add(new FinTranFast { PortfolioId = 1, AccountId = account.Id, FinCatgId = rent.Id, EntryMonth = 3, EntryYear = 2024, Data01 = 900 });
+            await db.SaveChangesAsync();
+            db.Add(new FinTranFast { PortfolioId = 1, AccountId = account.Id, FinCatgId = fuel.Id, EntryMonth = 3, EntryYear = 2024, Data02 = 40 });
+            await db.SaveChangesAsync();
+            accountId = account.Id;
+        });
+
+        var response = await factory.CreateClient().PostAsJsonAsync($"/api/FinTranFast/convert/1/{accountId}/3/2024", true);
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Conversion failed for 1 of 2 entries", body.GetProperty("message").GetString());
+        await factory.WithContext<ApplicationDbContext>(async db =>
+            Assert.Equal(40m, Assert.Single(await db.FinTrans.ToListAsync()).Amount));
+    }
+
+    [Fact]
     public async Task PayMastersOfAPortfolioAndTheirExpenseCategories()
     {
         using var factory = new SqliteFactory();

@@ -18,8 +18,10 @@ public class TaxLotTests
             var account = new Account { Description = "Brokerage", PortfolioId = 1 };
             var security = new Security { Symbol = "VTI", Description = "Total Market" };
             var other = new Security { Symbol = "BND", Description = "Bonds" };
-            db.AddRange(account, security, other);
+            var noLots = new Security { Symbol = "QQQ", Description = "Nasdaq 100" };
+            db.AddRange(account, security, other, noLots);
             await db.SaveChangesAsync();
+            db.Positions.Add(new Position { AccountId = account.Id, SecurityId = noLots.Id, Quantity = 3, AverageCost = 20 });
             TaxLot Lot(Security s, DateTime date, decimal quantity, decimal remaining, string status, decimal? adjusted = null) =>
                 new() { AccountId = account.Id, SecurityId = s.Id, TradeDate = date, Quantity = quantity, Price = 10, Amount = quantity * 10, RemainingQuantity = remaining, AdjustedCostBasis = adjusted, Status = status };
             db.TaxLots.AddRange(
@@ -43,5 +45,9 @@ public class TaxLotTests
         var lots = await client.GetFromJsonAsync<JsonElement[]>($"/api/TaxLot/by-account-security?accountId={accountId}&securityId={securityId}");
         Assert.Equal(new[] { "2024-02-01T00:00:00", "2023-06-05T00:00:00", "2023-01-05T00:00:00" }, lots.Select(l => l.GetProperty("tradeDate").GetString()));
         Assert.Equal("VTI", lots[0].GetProperty("securitySymbol").GetString());
+
+        var audit = await client.GetFromJsonAsync<JsonElement[]>($"/api/TaxLot/cost-basis-audit?accountId={accountId}");
+        var untracked = Assert.Single(audit, a => a.GetProperty("securitySymbol").GetString() == "QQQ");
+        Assert.Equal((0m, 3m, true), (untracked.GetProperty("taxLotQuantity").GetDecimal(), untracked.GetProperty("positionQuantity").GetDecimal(), untracked.GetProperty("hasDiscrepancy").GetBoolean()));
     }
 }

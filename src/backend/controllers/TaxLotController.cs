@@ -658,6 +658,10 @@ namespace portBE.Controllers
                     })
                     .ToListAsync();
 
+                // Positions without open/partial tax lots are compared as zero lots, so they show as discrepancies
+                taxLotGroups.AddRange(positions.Where(p => !taxLotGroups.Any(tl => tl.AccountId == p.AccountId && tl.SecurityId == p.SecurityId))
+                    .Select(p => new { p.AccountId, p.SecurityId, p.AccountDescription, p.SecuritySymbol, p.SecurityDescription, TaxLotQuantity = 0m, TaxLotCostBasis = 0m, TaxLotCount = 0 }).ToList());
+
                 // Compare tax lots to positions
                 var auditReport = (from tl in taxLotGroups
                                    join pos in positions

@@ -46,10 +46,12 @@ namespace portBE.Controllers
         {
             try
             {
+                using var transaction = await _context.Database.BeginTransactionAsync();
                 foreach (var target in targets)
                 {
                     await _context.Database.ExecuteSqlInterpolatedAsync($"EXEC UpdateRebalModelTarget @RebalModelId={target.RebalModelId}, @AssetTypeId={target.AssetTypeId}, @AssetSubTypeId={target.AssetSubTypeId}, @TargetPercent={target.TargetPercent}");
                 }
+                await transaction.CommitAsync();
                 return Ok("Model targets updated successfully");
             }
             catch (Exception ex)
@@ -81,10 +83,12 @@ namespace portBE.Controllers
         {
             try
             {
+                using var transaction = await _context.Database.BeginTransactionAsync();
                 foreach (var target in targets)
                 {
                     await _context.Database.ExecuteSqlInterpolatedAsync($"EXEC UpdateSectorModelTarget @SectorModelId={target.SectorModelId}, @SectorId={target.SectorId}, @TargetPercent={target.TargetPercent}");
                 }
+                await transaction.CommitAsync();
                 return Ok("Sector model targets updated successfully");
             }
             catch (Exception ex)

@@ -139,6 +139,7 @@ namespace portBE.Controllers
                 int totalInserted = 0;
                 int totalUpdated = 0;
                 int totalDeleted = 0;
+                int totalFailed = 0;
                 var allCreatedFinTrans = new List<FinTran>();
 
                 // Process each FinTranFast entry individually using differential approach
@@ -150,6 +151,7 @@ namespace portBE.Controllers
                     {
                         _logger.LogError("[CONVERT ERROR] Failed to convert FinTranFastId={Id}: {Message}", 
                             finTranFastEntry.Id, result.Message);
+                        totalFailed++;
                         continue;
                     }
 
@@ -167,12 +169,13 @@ namespace portBE.Controllers
 
                 return Ok(new { 
                     RecordsConverted = totalInserted + totalUpdated + totalDeleted,
-                    Message = $"Conversion completed successfully",
+                    Message = totalFailed == 0 ? $"Conversion completed successfully" : $"Conversion failed for {totalFailed} of {finTranFastEntries.Count} entries",
                     Details = new
                     {
                         Inserted = totalInserted,
                         Updated = totalUpdated,
                         Deleted = totalDeleted,
+                        Failed = totalFailed,
                         FinTranFastRecordsProcessed = finTranFastEntries.Count
                     }
                 });
@@ -334,6 +337,8 @@ namespace portBE.Controllers
                 _logger.LogError(ex, "Error in differential FinTranFast conversion for FinTranFastId {Id}", finTranFast.Id);
                 result.Success = false;
                 result.Message = "Error during conversion: " + ex.Message;
+                // Drop this entry's unsaved changes, so the next entry's save does not retry them
+                _context.ChangeTracker.Clear();
             }
 
             return result;
@@ -361,7 +366,7 @@ namespace portBE.Controllers
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting opening balance for Account {AccountId}, Date {Date}", accountId, new DateTime(year, month, 1));
+                _logger.LogError(ex, "Error getting opening balance for Account {AccountId}, Month {Month}, Year {Year}", accountId, month, year);
                 return StatusCode(500, "An error occurred while retrieving opening balance");
             }
         }
@@ -388,7 +393,7 @@ namespace portBE.Controllers
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting closing balance for Account {AccountId}, Date {Date}", accountId, new DateTime(year, month, DateTime.DaysInMonth(year, month)));
+                _logger.LogError(ex, "Error getting closing balance for Account {AccountId}, Month {Month}, Year {Year}", accountId, month, year);
                 return StatusCode(500, "An error occurred while retrieving closing balance");
             }
         }

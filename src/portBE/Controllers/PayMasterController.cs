@@ -266,6 +266,7 @@ namespace portBE.Controllers
 
                 expenseCategory.UpdatedAt = DateTime.UtcNow;
                 _context.Entry(expenseCategory).State = EntityState.Modified;
+                _context.Entry(expenseCategory).Property(ec => ec.CreatedAt).IsModified = false;
                 await _context.SaveChangesAsync();
 
                 return NoContent();

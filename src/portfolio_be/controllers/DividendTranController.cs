@@ -225,9 +225,9 @@ public class DividendTranController : ControllerBase
             // Integrate with FinTran records
             await ConvertDividendTranToFinTran(accountId, year);
 
-            // Return the saved dividend data
+            // Return the saved dividend data (the first row sent)
             var result = await GetDividendTransByAccountYear(accountId, year);
-            return result.Value?.FirstOrDefault() ?? new DividendTranDTO();
+            return result.Value?.FirstOrDefault(d => d.securityId == first.securityId) ?? new DividendTranDTO();
         }
         catch (Exception ex)
         {
