@@ -549,15 +549,15 @@ namespace portBE.Controllers
             var payTran = await _context.PayTrans.AsNoTracking().FirstOrDefaultAsync(pt => pt.Id == payTranId);
             if (payTran != null)
             {
-                // Delete FinTran entries created by this PayTran (linked by PayTranId)
+                // Delete FinTran entries created by this PayTran (linked by PayTranId; rows from before the link, by date)
                 await _context.Database.ExecuteSqlRawAsync(
                     @"DELETE FROM FinTran 
-                      WHERE PayTranId = {0} 
+                      WHERE (PayTranId = {0} OR (PayTranId IS NULL AND TranDate = {1})) 
                       AND (Description LIKE '%Gross Pay Income%' 
                            OR Description LIKE '%Payroll Deduction%' 
                            OR Description LIKE '%401K Contribution%' 
                            OR Description LIKE '%Net Pay Deposit%')",
-                    payTran.Id);
+                    payTran.Id, payTran.PayDate.Date);
             }
         }
 

@@ -358,11 +358,8 @@ namespace portBE.Controllers
 
                 foreach (var tran in errorRecords)
                 {
-                    // Generate hash for duplicate detection (as GenerateTransactionHash does)
-                    var hashInput = $"{tran.RunDate:yyyy-MM-dd}|{tran.AccountId}|{tran.Action}|{tran.Symbol}|{tran.Amount}|{tran.Quantity}";
-                    using var sha256 = System.Security.Cryptography.SHA256.Create();
-                    var hashBytes = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(hashInput));
-                    var fileHash = Convert.ToHexString(hashBytes);
+                    // Generate hash for duplicate detection
+                    var fileHash = GenerateTransactionHash(tran);
 
                     // Check for duplicate in ManualTranBuffer
                     await using (var checkCommand = _context.Database.GetDbConnection().CreateCommand())
