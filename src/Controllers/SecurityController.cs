@@ -398,7 +398,7 @@ namespace portBE.Controllers
         public async Task<IActionResult> UpdateAllSecurityData()
         {
             var securities = await _context.Securities.ToListAsync();
-            var totalSecurities = securities.Count;
+            var totalSecurities = securities.Count(s => !string.IsNullOrEmpty(s.Symbol));
             var processedCount = 0;
             var errorCount = 0;
 
@@ -533,7 +533,7 @@ namespace portBE.Controllers
 
                 return securityData;
             }
-            catch (Exception ex)
+            catch (KeyNotFoundException ex)
             {
                 _logger.LogError(ex, $"Error fetching Yahoo Finance data for {symbol}");
                 return null;

@@ -35,9 +35,12 @@ namespace portBE.Controllers
                 return false;
 
             // Check if it's a holiday
-            EnsureHolidaysCached(date.Year);
-            if (_usMarketHolidays.Contains(date.Date))
-                return false;
+            lock (_holidayLock)
+            {
+                EnsureHolidaysCached(date.Year);
+                if (_usMarketHolidays.Contains(date.Date))
+                    return false;
+            }
 
             return true;
         }
@@ -83,8 +86,9 @@ namespace portBE.Controllers
         // Add US Market holidays for a specific year
         private static void AddUSMarketHolidaysForYear(int year)
         {
-            // New Year's Day - Jan 1 (or observed)
-            AddHolidayWithObservance(year, 1, 1);
+            // New Year's Day - Jan 1 (or observed on Monday; on a Saturday the market does not close the Friday before)
+            if (new DateTime(year, 1, 1).DayOfWeek != DayOfWeek.Saturday)
+                AddHolidayWithObservance(year, 1, 1);
 
             // Martin Luther King Jr. Day - 3rd Monday of January
             AddNthWeekdayOfMonth(year, 1, DayOfWeek.Monday, 3);
@@ -407,7 +411,8 @@ namespace portBE.Controllers
                                 };
 
                                 // Save using existing PostPrice logic
-                                await PostPrice(priceDto);
+                                if ((await PostPrice(priceDto)).Result is ObjectResult { StatusCode: 500 })
+                                    throw new InvalidOperationException("Price could not be saved");
                                 processedCount++;
                             }
                         }
@@ -510,7 +515,16 @@ namespace portBE.Controllers
                     return BadRequest("Folder path is required");
                 }
 
-                if (!Directory.Exists(request.FolderPath))
+                // The folder is taken inside the app's data folder (PORTMAIN_DATA_DIR, default LocalApplicationData/PortMain)
+                var dataFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PORTMAIN_DATA_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PortMain"));
+                var folderPath = Path.GetFullPath(Path.Combine(dataFolder, request.FolderPath));
+                var relativePath = Path.GetRelativePath(dataFolder, folderPath);
+                if (relativePath == ".." || relativePath.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relativePath))
+                {
+                    return BadRequest($"Folder must be inside the data folder: {dataFolder}");
+                }
+
+                if (!Directory.Exists(folderPath))
                 {
                     return BadRequest($"Folder not found: {request.FolderPath}");
                 }
@@ -537,7 +551,7 @@ namespace portBE.Controllers
                     {
                         // Construct expected filename
                         var expectedFilename = $"{security.Symbol.ToLower()}.us.txt";
-                        var filePath = Path.Combine(request.FolderPath, expectedFilename);
+                        var filePath = Path.Combine(folderPath, expectedFilename);
 
                         if (!System.IO.File.Exists(filePath))
                         {
@@ -631,10 +645,10 @@ namespace portBE.Controllers
                         var lastDayOfMonth = new DateTime(date.Year, date.Month, DateTime.DaysInMonth(date.Year, date.Month));
 
                         // Parse other values
-                        if (!decimal.TryParse(parts[7], out decimal close)) continue; // CLOSE
-                        decimal.TryParse(parts[4], out decimal open); // OPEN
-                        decimal.TryParse(parts[5], out decimal high); // HIGH  
-                        decimal.TryParse(parts[6], out decimal low); // LOW
+                        if (!decimal.TryParse(parts[7], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal close)) continue; // CLOSE
+                        decimal.TryParse(parts[4], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal open); // OPEN
+                        decimal.TryParse(parts[5], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal high); // HIGH  
+                        decimal.TryParse(parts[6], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal low); // LOW
                         long.TryParse(parts[8], out long volume); // VOL
 
                         // Create PriceDTO

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using portBE.Data;
@@ -73,7 +74,7 @@ namespace portBE.Services
         /// <returns>Tuple with success status and message</returns>
         public async Task<(bool success, string message)> StartFetchingPrices(bool positionOnly = false)
         {
-            if (_isRunning)
+            if (Interlocked.Exchange(ref _isRunning, true))
             {
                 return (false, "Price fetching process is already running");
             }
@@ -201,17 +202,17 @@ namespace portBE.Services
                         // Delay between calls
                         await Task.Delay(_delayBetweenCallsMs, cancellationToken);
                     }
-                    catch (InvalidOperationException ex) when (ex.Message.Contains("run out of API credits for the day") ||
+                    catch (InvalidOperationException ex) when (ex.Message.Contains("API credit limit exceeded") ||
                                                                ex.Message.Contains("Daily API limit"))
                     {
-                        // Stop processing - API credits exhausted
+                        // Stop processing - API credits exhausted; the date is not recorded as an error, so the next run fetches it
                         _logger.LogError(ex, "API limit reached, stopping price fetching process");
-                        // Log this specific error to database before stopping
-                        await LogTwelveDataError(
-                            missing.SecurityId,
-                            missing.MissingMonthEndDate,
-                            ex.Message
-                        );
+                        break;
+                    }
+                    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                    {
+                        // Stopped while a call or the delay was in progress; the date is not recorded as an error
+                        _logger.LogInformation("Price fetching process cancelled");
                         break;
                     }
                     catch (Exception ex)
@@ -233,7 +234,7 @@ namespace portBE.Services
                         }
                         
                         // Still delay to respect rate limits
-                        await Task.Delay(_delayBetweenCallsMs, cancellationToken);
+                        await Task.Delay(_delayBetweenCallsMs, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                     }
                 }
 
@@ -246,7 +247,8 @@ namespace portBE.Services
             }
             finally
             {
-                _isRunning = false;
+                if (_cancellationTokenSource?.Token == cancellationToken)
+                    _isRunning = false;
             }
         }
 
@@ -350,7 +352,7 @@ namespace portBE.Services
                     // Try to extract close price and other data from successful response
                     if (root.TryGetProperty("close", out var priceElement))
                     {
-                        var price = decimal.Parse(priceElement.GetString() ?? "0");
+                        var price = decimal.Parse(priceElement.GetString() ?? "0", CultureInfo.InvariantCulture);
 
                         // Extract additional data
                         long? volume = null;
@@ -364,7 +366,7 @@ namespace portBE.Services
                         decimal? openPrice = null;
                         if (root.TryGetProperty("open", out var openElement) && 
                             openElement.ValueKind != System.Text.Json.JsonValueKind.Null &&
-                            decimal.TryParse(openElement.GetString(), out decimal open))
+                            decimal.TryParse(openElement.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal open))
                         {
                             openPrice = open;
                         }
@@ -372,7 +374,7 @@ namespace portBE.Services
                         decimal? highPrice = null;
                         if (root.TryGetProperty("high", out var highElement) && 
                             highElement.ValueKind != System.Text.Json.JsonValueKind.Null &&
-                            decimal.TryParse(highElement.GetString(), out decimal high))
+                            decimal.TryParse(highElement.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal high))
                         {
                             highPrice = high;
                         }
@@ -380,7 +382,7 @@ namespace portBE.Services
                         decimal? lowPrice = null;
                         if (root.TryGetProperty("low", out var lowElement) && 
                             lowElement.ValueKind != System.Text.Json.JsonValueKind.Null &&
-                            decimal.TryParse(lowElement.GetString(), out decimal low))
+                            decimal.TryParse(lowElement.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal low))
                         {
                             lowPrice = low;
                         }
@@ -392,7 +394,7 @@ namespace portBE.Services
                     return (false, 0, null, null, null, null, "No price data in response");
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 _logger.LogError(ex, "Exception calling TwelveData API for " + symbol);
                 return (false, 0, null, null, null, null, ex.Message);
