@@ -110,11 +110,11 @@ namespace portBE.Controllers
                     new SqlParameter("@Notes", taxLotDisposition.Notes ?? (object)DBNull.Value),
                 };
 
-                string exec_spName = $"EXEC {spName} @TaxLotId, @SecurityTranId, @DispositionDate, @DispositionType, @Quantity, @Price, @Proceeds, @GainLoss, @CostBasis, @HoldingPeriod, @GainLossType, @Notes";
+                string sqlQuery = $"EXEC {spName} @TaxLotId, @SecurityTranId, @DispositionDate, @DispositionType, @Quantity, @Price, @Proceeds, @GainLoss, @CostBasis, @HoldingPeriod, @GainLossType, @Notes";
                 
                 
                 var result = await _context.Database
-                    .SqlQueryRaw<int>(exec_spName, parameters)
+                    .SqlQueryRaw<int>(sqlQuery, parameters)
                     .ToListAsync();
 
                 if (result != null && result.Count > 0)

@@ -43,39 +43,39 @@ namespace portBE.Controllers
                 await _context.Database.ExecuteSqlRawAsync("EXEC ClearTranBuffer");
 
                 // Assign AccountId to each transaction.
-                foreach (var transaction_item in trans)
+                foreach (var tran in trans)
                 {
-                    transaction_item.AccountId = accountId;
+                    tran.AccountId = accountId;
                 }
 
                 const string insertQuery = "EXEC insertTranBuffer @RunDate, @Account, @Action, @Symbol, @Description, @Type, @ExchangeQuantity, @ExchangeCurrency, @Quantity, @Currency, @Price, @ExchangeRate, @Commission, @Fees, @AccruedInterest, @Amount, @SettlementDate, @AccountId, @SecurityId, @TranTypeId, @IsOption";
 
                 // Insert one-by-one.
-                foreach (var transaction_item in trans)
+                foreach (var tran in trans)
                 {
                     var parameters = new[]
                     {
-                        new SqlParameter("@RunDate", transaction_item.RunDate),
-                        new SqlParameter("@Account", transaction_item.Account ?? (object)DBNull.Value),
-                        new SqlParameter("@Action", transaction_item.Action ?? (object)DBNull.Value),
-                        new SqlParameter("@Symbol", transaction_item.Symbol ?? (object)DBNull.Value),
-                        new SqlParameter("@Description", transaction_item.Description ?? (object)DBNull.Value),
-                        new SqlParameter("@Type", transaction_item.Type ?? (object)DBNull.Value),
-                        new SqlParameter("@ExchangeQuantity", transaction_item.ExchangeQuantity ?? (object)DBNull.Value),
-                        new SqlParameter("@ExchangeCurrency", transaction_item.ExchangeCurrency ?? (object)DBNull.Value),
-                        new SqlParameter("@Quantity", transaction_item.Quantity ?? (object)DBNull.Value),
-                        new SqlParameter("@Currency", transaction_item.Currency ?? (object)DBNull.Value),
-                        new SqlParameter("@Price", transaction_item.Price ?? (object)DBNull.Value),
-                        new SqlParameter("@ExchangeRate", transaction_item.ExchangeRate ?? (object)DBNull.Value),
-                        new SqlParameter("@Commission", transaction_item.Commission ?? (object)DBNull.Value),
-                        new SqlParameter("@Fees", transaction_item.Fees ?? (object)DBNull.Value),
-                        new SqlParameter("@AccruedInterest", transaction_item.AccruedInterest ?? (object)DBNull.Value),
-                        new SqlParameter("@Amount", transaction_item.Amount ?? (object)DBNull.Value),
-                        new SqlParameter("@SettlementDate", transaction_item.SettlementDate ?? (object)DBNull.Value),
-                        new SqlParameter("@AccountId", transaction_item.AccountId ?? (object)DBNull.Value),
-                        new SqlParameter("@SecurityId", transaction_item.SecurityId ?? (object)DBNull.Value),
-                        new SqlParameter("@TranTypeId", transaction_item.TranTypeId ?? (object)DBNull.Value),
-                        new SqlParameter("@IsOption", transaction_item.IsOption ?? (object)DBNull.Value)
+                        new SqlParameter("@RunDate", tran.RunDate),
+                        new SqlParameter("@Account", tran.Account ?? (object)DBNull.Value),
+                        new SqlParameter("@Action", tran.Action ?? (object)DBNull.Value),
+                        new SqlParameter("@Symbol", tran.Symbol ?? (object)DBNull.Value),
+                        new SqlParameter("@Description", tran.Description ?? (object)DBNull.Value),
+                        new SqlParameter("@Type", tran.Type ?? (object)DBNull.Value),
+                        new SqlParameter("@ExchangeQuantity", tran.ExchangeQuantity ?? (object)DBNull.Value),
+                        new SqlParameter("@ExchangeCurrency", tran.ExchangeCurrency ?? (object)DBNull.Value),
+                        new SqlParameter("@Quantity", tran.Quantity ?? (object)DBNull.Value),
+                        new SqlParameter("@Currency", tran.Currency ?? (object)DBNull.Value),
+                        new SqlParameter("@Price", tran.Price ?? (object)DBNull.Value),
+                        new SqlParameter("@ExchangeRate", tran.ExchangeRate ?? (object)DBNull.Value),
+                        new SqlParameter("@Commission", tran.Commission ?? (object)DBNull.Value),
+                        new SqlParameter("@Fees", tran.Fees ?? (object)DBNull.Value),
+                        new SqlParameter("@AccruedInterest", tran.AccruedInterest ?? (object)DBNull.Value),
+                        new SqlParameter("@Amount", tran.Amount ?? (object)DBNull.Value),
+                        new SqlParameter("@SettlementDate", tran.SettlementDate ?? (object)DBNull.Value),
+                        new SqlParameter("@AccountId", tran.AccountId ?? (object)DBNull.Value),
+                        new SqlParameter("@SecurityId", tran.SecurityId ?? (object)DBNull.Value),
+                        new SqlParameter("@TranTypeId", tran.TranTypeId ?? (object)DBNull.Value),
+                        new SqlParameter("@IsOption", tran.IsOption ?? (object)DBNull.Value)
                     };
 
                     await _context.Database.ExecuteSqlRawAsync(insertQuery, parameters);

@@ -41,7 +41,7 @@ namespace portBE.Services
                 _logger.LogInformation("Running database initialization check...");
 
                 // Check if database exists and has required objects
-                var spCountBefore = await CheckStoredProceduresExist();
+                var spCountBefore = await CountStoredProceduresAsync();
 
                 if (spCountBefore > 0)
                 {
@@ -59,7 +59,7 @@ namespace portBE.Services
                 await RunSqlScriptsAsync();
 
                 // Verify stored procedures were created
-                var spCountAfter = await CheckStoredProceduresExist();
+                var spCountAfter = await CountStoredProceduresAsync();
                 _logger.LogInformation($"Database initialization completed. Stored procedures: {spCountAfter}");
 
                 return true;
@@ -76,10 +76,10 @@ namespace portBE.Services
         /// </summary>
         public async Task<int> GetStoredProcedureCountAsync()
         {
-            return await CheckStoredProceduresExist();
+            return await CountStoredProceduresAsync();
         }
 
-        private async Task<int> CheckStoredProceduresExist()
+        private async Task<int> CountStoredProceduresAsync()
         {
             try
             {
