@@ -184,7 +184,6 @@ public class DividendTranController : ControllerBase
         try
         {
             var first = dividendData.First();
-            int portfolioId = first.portfolioId;
             int accountId = first.accountId;
             int year = first.year;
 

@@ -40,7 +40,7 @@ namespace portBE.Controllers
                     using var reader = await command.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
-                        var o = new FinTranFast
+                        var finTranFast = new FinTranFast
                         {
                             Id = reader.GetInt32("Id"),
                             PortfolioId = reader.GetInt32("PortfolioId"),
@@ -63,7 +63,7 @@ namespace portBE.Controllers
                             FinCatgDescription = reader.IsDBNull("FinCatgDescription") ? null : reader.GetString("FinCatgDescription"),
                             AccountDescription = reader.IsDBNull("AccountDescription") ? null : reader.GetString("AccountDescription")
                         };
-                        finTranFasts.Add(o);
+                        finTranFasts.Add(finTranFast);
                     }
                 }
 
@@ -257,10 +257,8 @@ namespace portBE.Controllers
                     await _context.Set<FinTranType>().FirstOrDefaultAsync(ft => ft.Id == finCatg.FinTranTypeId) : null;
 
                 // Process each data field
-                int fieldNumber = 0;
                 foreach (var dataField in dataFields)
                 {
-                    fieldNumber++;
                     var amount = dataField.Value;
                     var day = Math.Min(dataField.FieldNumber, DateTime.DaysInMonth(year, month));
                     var tranDate = new DateTime(year, month, day);

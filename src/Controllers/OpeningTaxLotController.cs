@@ -106,7 +106,7 @@ namespace portBE.Controllers
                     new SqlParameter("@OpeningQuantity", openingTaxLot.OpeningQuantity),
                     new SqlParameter("@OpeningCostBasis", openingTaxLot.OpeningCostBasis),
                     new SqlParameter("@OpeningDate", openingTaxLot.OpeningDate),
-                    new SqlParameter("@Status", (object?)openingTaxLot.Status ?? "Open")
+                    new SqlParameter("@Status", openingTaxLot.Status ?? "Open")
                 };
 
                 await _context.Database.ExecuteSqlRawAsync(
@@ -160,7 +160,7 @@ namespace portBE.Controllers
                     new SqlParameter("@OpeningQuantity", openingTaxLot.OpeningQuantity),
                     new SqlParameter("@OpeningCostBasis", openingTaxLot.OpeningCostBasis),
                     new SqlParameter("@OpeningDate", openingTaxLot.OpeningDate),
-                    new SqlParameter("@Status", (object?)openingTaxLot.Status ?? "Open")
+                    new SqlParameter("@Status", openingTaxLot.Status ?? "Open")
                 };
 
                 await _context.Database.ExecuteSqlRawAsync(

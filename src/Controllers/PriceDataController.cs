@@ -287,8 +287,6 @@ namespace portBE.Controllers
         {
             try
             {
-                var idParam = new SqlParameter("@Id", id);
-
                 await _context.Database.ExecuteSqlInterpolatedAsync($"EXEC usp_DeletePrice @Id={id}");
 
                 return NoContent();

@@ -30,8 +30,7 @@ namespace portBE.Controllers
         [HttpGet]
         public async Task<ActionResult<IEnumerable<Security>>> GetSecurities()
         {
-            var rsltt = await _context.Securities.ToListAsync();
-            return rsltt;
+            return await _context.Securities.ToListAsync();
         }
 
         // GET: api/Security/5

@@ -335,11 +335,6 @@ namespace portBE.Controllers
                 _logger.LogInformation($"Received data: {data}");
 
                 // Parse the data using JsonElement for flexible parsing
-                var jsonOptions = new System.Text.Json.JsonSerializerOptions
-                {
-                    PropertyNameCaseInsensitive = true
-                };
-
                 var jsonElement = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(data.ToString() ?? "{}");
                 
                 int accountId = jsonElement.GetProperty("accountId").GetInt32();

@@ -24,7 +24,7 @@ namespace portBE.Models
         public decimal? Amount { get; set; }
         public DateTime? SettlementDate { get; set; }
 
-        // === STAGING FIELDS FOR IMPORT ENHANCEMENTS ===
+        // === STAGING FIELDS ===
         
         /// <summary>
         /// Account identifier from source system
